@@ -1,0 +1,179 @@
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using DradaFen.Pools;
+
+namespace DradaFen;
+
+[HarmonyPatch(typeof(Player), "PieceRayTest")]
+internal static class RiverPlacementRay
+{
+  private static void Postfix(GameObject ___m_placementGhost, Transform ___m_eye,
+    float ___m_maxPlaceDistance, int ___m_placeRayMask, ref bool __result, ref Vector3 point,
+    ref Vector3 normal, ref Piece piece, ref Heightmap heightmap, ref Collider waterSurface)
+  {
+    if (!___m_placementGhost || !GameCamera.instance)
+    {
+      return;
+    }
+    Piece selected = ___m_placementGhost.GetComponent<Piece>();
+    if (!selected || !selected.m_waterPiece)
+    {
+      return;
+    }
+    Transform cameraTransform = GameCamera.instance.transform;
+    Ray view = new(cameraTransform.position, cameraTransform.forward);
+    float limit = __result ? Vector3.Distance(view.origin, point) : 50;
+    Vector3 hit = default;
+    Collider owner = null;
+
+    if (Physics.Raycast(view, out RaycastHit solid, limit,
+      ___m_placeRayMask, QueryTriggerInteraction.Ignore))
+    {
+      limit = solid.distance;
+    }
+
+    foreach (var entry in RiverLiquid.Registry)
+    {
+      RiverLiquid liquid = entry.Value;
+      if (!liquid)
+      {
+        continue;
+      }
+      if (liquid.Pond)
+      {
+        if (Mathf.Abs(view.direction.y) < 1e-5f)
+        {
+          continue;
+        }
+
+        float along = (GardenIntegration.WaterHeight(liquid.Pond) - view.origin.y) / view.direction.y;
+        if (along < 0 || along >= limit)
+        {
+          continue;
+        }
+        Vector3 candidate = view.GetPoint(along);
+        for (int iteration = 0; iteration < 4; iteration++)
+        {
+          float level = GardenIntegration.WaterLevel(candidate);
+          if (float.IsNegativeInfinity(level))
+          {
+            break;
+          }
+          along = (level - view.origin.y) / view.direction.y;
+          candidate = view.GetPoint(along);
+        }
+        if (along < 0 || along >= limit ||
+          GardenIntegration.Distance(liquid.Pond, candidate) > 1 ||
+          Vector3.Distance(___m_eye.position, candidate) >= ___m_maxPlaceDistance +
+            ___m_placementGhost.GetComponent<Piece>().m_extraPlacementDistance)
+        {
+          continue;
+        }
+        if ((!RiverTerrain.SampleCurrent(candidate, out float bed) ||
+          bed < candidate.y - 0.015f))
+        {
+          limit = along;
+          hit = candidate;
+          owner = entry.Key.GetComponent<Collider>();
+        }
+        continue;
+      }
+      if (!liquid.Spring || liquid.Spring.Route == null)
+      {
+        continue;
+      }
+      Spring spring = liquid.Spring;
+      Route route = spring.Route;
+      for (int layer = 1; layer < route.Points.Count; layer++)
+      {
+        Vector3 start = spring.transform.position + GardenBridge.V(route.Points[route.Parent(layer)]);
+        Vector3 delta = spring.transform.position + GardenBridge.V(route.Points[layer]) - start;
+        float denominatorBase = delta.x * delta.x + delta.z * delta.z;
+        if (denominatorBase < .001f)
+        {
+          continue;
+        }
+        float slopeX = delta.y * delta.x / denominatorBase;
+        float slopeZ = delta.y * delta.z / denominatorBase;
+        float denominator = view.direction.y - slopeX * view.direction.x - slopeZ * view.direction.z;
+        if (Mathf.Abs(denominator) < 1e-5f)
+        {
+          continue;
+        }
+        float along = (start.y - view.origin.y + slopeX * (view.origin.x - start.x) +
+          slopeZ * (view.origin.z - start.z)) / denominator;
+        if (along < 0 || along >= limit)
+        {
+          continue;
+        }
+
+        for (int iterations = 0; iterations < 8; iterations++)
+        {
+          Vector3 candidate = view.GetPoint(along);
+          Vector3 local = candidate - spring.transform.position;
+          spring.Surface(local.x, local.z, out _, out float level, out _);
+          level = OceanJoin.Level(local + spring.transform.position,
+            level + spring.transform.position.y) - spring.transform.position.y;
+          float error = local.y - level;
+          if (Mathf.Abs(error) < .005f)
+          {
+            break;
+          }
+          Vector3 ahead = local + view.direction * .02f;
+          spring.Surface(ahead.x, ahead.z, out _, out float ahead_level, out _);
+          ahead_level = OceanJoin.Level(ahead + spring.transform.position,
+            ahead_level + spring.transform.position.y) - spring.transform.position.y;
+          float rate = view.direction.y - (ahead_level - level) / .02f;
+          if (float.IsNaN(rate) || Mathf.Abs(rate) < 1e-4f)
+          {
+            break;
+          }
+          along -= Mathf.Clamp(error / rate, -2, 2);
+          if (along < 0 || along >= limit)
+          {
+            break;
+          }
+        }
+        if (float.IsNaN(along) || along < 0 || along >= limit)
+        {
+          continue;
+        }
+        Vector3 point3 = view.GetPoint(along);
+        float fraction = ((point3.x - start.x) * delta.x + (point3.z - start.z) * delta.z) /
+          denominatorBase;
+        if (fraction < 0 || fraction > 1)
+        {
+          continue;
+        }
+        Vector3 local3 = point3 - spring.transform.position;
+        if (!spring.Surface(local3.x, local3.z, out _, out float level2, out _) ||
+          Mathf.Abs(point3.y - OceanJoin.Level(point3,
+            spring.transform.position.y + level2)) > .1f)
+        {
+          continue;
+        }
+        if ((!RiverTerrain.SampleCurrent(point3, out float bed2) ||
+          bed2 < point3.y - 0.015f) &&
+          Vector3.Distance(___m_eye.position, point3) < ___m_maxPlaceDistance +
+            ___m_placementGhost.GetComponent<Piece>().m_extraPlacementDistance)
+        {
+          limit = along;
+          hit = point3;
+          owner = entry.Key.GetComponent<Collider>();
+        }
+      }
+    }
+
+    if (!owner)
+    {
+      return;
+    }
+    point = hit;
+    normal = Vector3.up;
+    piece = null;
+    heightmap = Heightmap.FindHeightmap(point);
+    waterSurface = owner;
+    __result = true;
+  }
+}
