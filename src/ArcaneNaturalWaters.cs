@@ -102,7 +102,7 @@ internal sealed class RiverEditor : MonoBehaviour {
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             if (feedback) feedback.text = Target.Busy ? "Saving river..." : status;
-            if (Input.GetKeyDown(KeyCode.Escape)) Close();
+            if (UnityEngine.Input.GetKeyDown(KeyCode.Escape)) Close();
         } else if (guiding && !InventoryGui.IsVisible() && !Menu.IsVisible() && !global::Console.IsVisible() && (!Chat.instance || !Chat.instance.HasFocus())) {
             if (Plugin.Finish.Value.IsDown()) { Tell("River saved."); Close(); return; }
             if (Plugin.AddPoint.Value.IsDown()) {

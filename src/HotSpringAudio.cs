@@ -51,7 +51,7 @@ internal sealed class HotSpringAudio : MonoBehaviour {
         yield return Load("spring_"+id.ToString("000")+".ogg",AudioType.OGGVORBIS,false,clip=>loops[id]=clip);
         loading.Remove(id);
     }
-    private IEnumerator Load(string name,AudioType type,bool streaming,Action<AudioClip> done){
+    internal static IEnumerator Load(string name,AudioType type,bool streaming,Action<AudioClip> done){
         string path=Path.Combine(BepInEx.Paths.CachePath,"ArcaneNaturalWaters-0.5.0",name);
         try{
             if(!File.Exists(path)){

@@ -9,7 +9,7 @@ internal sealed class HotSpringEditor : MonoBehaviour {
     private static GardenSettings garden;
     private static HotSpringSettings settings;
     private static int page;
-    private void Update(){if(Target){if(!GardenIntegration.CanEdit(Target.Pond) || Input.GetKeyDown(KeyCode.Escape))Close();}}
+    private void Update(){if(Target){if(!GardenIntegration.CanEdit(Target.Pond) || UnityEngine.Input.GetKeyDown(KeyCode.Escape))Close();}}
     internal static void Show(HotSpring pool){
         RiverEditor.Close();GardenIntegration.CloseEditors();Close();Target=pool;
         garden=GardenIntegration.Settings(pool.Pond);settings=pool.Settings.Copy();

@@ -93,7 +93,7 @@ public sealed class Plugin : BaseUnityPlugin
         RiverEditor.Close();
         HotSpringEditor.Close();
         ModalGameplayInput.Reset();
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
     }
     private void Register()
     {

@@ -1,0 +1,33 @@
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace DradaFen.Tests;
+
+public class StartTests
+{
+    [Fact]
+    public void LoaderStartsThePlugin()
+    {
+        Plugin plugin = Host.Start();
+        Assert.Equal(KeyCode.F8, Plugin.AddPoint.Value.MainKey);
+        Assert.Equal(KeyCode.F9, Plugin.Finish.Value.MainKey);
+        Assert.Equal(.25f, Plugin.Volume.Value);
+        Assert.Equal(1f, Plugin.MasterVolume.Value);
+        Assert.Equal(1.5f, Plugin.TallWaterfallHeight.Value);
+        Assert.Contains(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
+        var hammer = ZNetScene.instance.GetPrefab("_HammerPieceTable").GetComponent<PieceTable>().m_pieces.Select(p => p.GetComponent<Piece>()).ToList();
+        string[] built = ["piece_dradafen_spring", "piece_arcanewaters_river_ambience", "piece_arcanewaters_hotspring_round",
+            "piece_arcanewaters_hotspring_oval", "piece_arcanewaters_hotspring_kidney", "piece_arcanewaters_hotspring_wild"];
+        foreach (string name in built)
+            Assert.Contains(hammer, p => p.name == name && p.m_category == "Arcane Natural Waters" && p.m_resources.Length > 0);
+        var hoe = ZNetScene.instance.GetPrefab("_HoePieceTable").GetComponent<PieceTable>().m_pieces.Select(p => p.GetComponent<Piece>()).Where(p => p.name.StartsWith("piece_arcanewaters_")).ToList();
+        Assert.Equal(10, hoe.Count);
+        Assert.All(hoe, p => Assert.False(p.m_enabled));
+        Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains("rivers and four hot springs registered"));
+        Object.Destroy(plugin.gameObject);
+        EngineHost.Step();
+        Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
+    }
+}
