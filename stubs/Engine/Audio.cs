@@ -128,7 +128,6 @@ namespace UnityEngine.Networking
             string path = Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsFile ? uri.LocalPath : null;
             byte[] bytes = path != null && File.Exists(path) ? File.ReadAllBytes(path) : null;
             if (bytes == null) { outcome = Result.ConnectionError; error = path == null ? "Cannot resolve destination host" : "Cannot connect to destination host"; }
-            else if (bytes.Length == 0) { outcome = Result.DataProcessingError; error = "No data received"; }
             else { outcome = Result.Success; downloadHandler?.Receive(bytes, path); }
         }
         public void Dispose() => downloadHandler = null;
