@@ -5,7 +5,6 @@
  * its control stone moves to the rim; the heightmaps and rivers around it hear of it, and again
  * when it is removed. Both kinds keep their fireflies and garden ambience loop by the settings.
  */
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -80,8 +79,8 @@ public sealed class GardenPiece : MonoBehaviour, Hoverable, Interactable
     private void Write()
     {
         int top = Settings.GroupRevision;
-        if (Shape >= 0) foreach (GardenPiece p in PondNetwork.Group(this)) top = Math.Max(top, p.Settings.GroupRevision);
-        else foreach (RiverGardenSection s in RiverGardenSection.Active) if (s && s.Piece) top = Math.Max(top, s.Piece.Settings.GroupRevision);
+        if (Shape >= 0) foreach (GardenPiece p in PondNetwork.Group(this)) top = Mathf.Max(top, p.Settings.GroupRevision);
+        else foreach (RiverGardenSection s in RiverGardenSection.Active) if (s && s.Piece) top = Mathf.Max(top, s.Piece.Settings.GroupRevision);
         pending.GroupRevision = top + 1;
         ZDO zdo = view.GetZDO();
         zdo.Set(Key, pending.Encode());

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using UnityEngine.Rendering;
@@ -308,21 +309,24 @@ public sealed class Coroutine : YieldInstruction
 public class MonoBehaviour : Behaviour
 {
     internal bool started;
-    static readonly Dictionary<(Type, string), MethodInfo> methods = new();
+    static readonly Dictionary<(Type, string), Func<MonoBehaviour, object>> methods = new();
 
     internal object Send(string message)
     {
         var key = (GetType(), message);
-        if (!methods.TryGetValue(key, out var m))
+        if (!methods.TryGetValue(key, out var f))
         {
-            for (Type t = GetType(); m == null && t != typeof(MonoBehaviour); t = t.BaseType)
-                m = t.GetMethod(message, Copy.Any, Type.EmptyTypes);
-            methods[key] = m;
+            MethodInfo m = null;
+            for (Type t = GetType(); m == null && t != typeof(MonoBehaviour); t = t.BaseType) m = t.GetMethod(message, Copy.Any, Type.EmptyTypes);
+            var p = Expression.Parameter(typeof(MonoBehaviour));
+            Expression call = m == null ? null : Expression.Call(Expression.Convert(p, m.DeclaringType), m);
+            methods[key] = f = m == null ? null : Expression.Lambda<Func<MonoBehaviour, object>>(m.ReturnType == typeof(void)
+                ? Expression.Block(call, Expression.Constant(null)) : Expression.Convert(call, typeof(object)), p).Compile();
         }
-        if (m == null) return null;
+        if (f == null) return null;
         try
         {
-            object r = m.Invoke(this, BindingFlags.DoNotWrapExceptions, null, null, null);
+            object r = f(this);
             if (r is IEnumerator e && gameObject.activeInHierarchy) StartCoroutine(e);
             return r;
         }
@@ -407,7 +411,11 @@ static class Loop
     }
 
     static List<MonoBehaviour> Live()
-        => all.Where(g => !g.dead && g.activeInHierarchy).SelectMany(g => g.comps.OfType<MonoBehaviour>().Where(m => m.on)).ToList();
+    {
+        var l = new List<MonoBehaviour>();
+        foreach (var g in all) if (!g.dead && g.activeInHierarchy) foreach (var c in g.comps) if (c is MonoBehaviour m && m.on) l.Add(m);
+        return l;
+    }
 
     static void Each(string message) { foreach (var m in Live()) if (m.on && m.started) m.Send(message); }
     static void Starts() { foreach (var m in Live()) if (m.on && !m.started) { m.started = true; m.Send("Start"); } }
