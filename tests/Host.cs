@@ -22,7 +22,9 @@ internal static class Host
     {
         height ??= Slope;
         GameHost.StartWorld(height, 30f);
-        BepInEx.Paths.SetRoot(Path.Combine(Path.GetTempPath(), "anw-tests"));
+        string root = Path.Combine(Path.GetTempPath(), "anw-tests");
+        if (Directory.Exists(Path.Combine(root, "config"))) Directory.Delete(Path.Combine(root, "config"), true);
+        BepInEx.Paths.SetRoot(root);
         var plugin = (Plugin)Chainloader.LoadPlugin(typeof(Plugin));
         PrefabManager.RaiseVanillaPrefabsAvailable();
         Vector3 p = at ?? new Vector3(0, 0, -4);
