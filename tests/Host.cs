@@ -22,6 +22,7 @@ internal static class Host
     {
         height ??= Slope;
         GameHost.StartWorld(height, 30f);
+        RiverHoe.StrokeLength = 32f;
         string root = Path.Combine(Path.GetTempPath(), "anw-tests");
         if (Directory.Exists(Path.Combine(root, "config"))) Directory.Delete(Path.Combine(root, "config"), true);
         BepInEx.Paths.SetRoot(root);

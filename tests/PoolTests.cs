@@ -50,6 +50,12 @@ public class PoolTests
         Host.Aim(Stone(pool).position);
         EngineHost.Step();
         Assert.StartsWith("Arcane Hot Spring — round", Hud.instance.m_hoverText);
+        Host.Player.SetPieceTable("Hammer");
+        EngineHost.Press(KeyCode.Mouse1);
+        EngineHost.Run(1f);
+        Assert.False(pool);
+        Assert.Equal(41f, Host.Ground(c.x, c.z), 3);
+        Assert.Equal(41f, Host.Ground(c.x + 3.2f, c.z), 3);
     }
 
     [Fact]

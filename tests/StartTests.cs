@@ -25,9 +25,15 @@ public class StartTests
         var hoe = ZNetScene.instance.GetPrefab("_HoePieceTable").GetComponent<PieceTable>().m_pieces.Select(p => p.GetComponent<Piece>()).Where(p => p.name.StartsWith("piece_arcanewaters_")).ToList();
         Assert.Equal(10, hoe.Count);
         Assert.All(hoe, p => Assert.False(p.m_enabled));
+        Assert.Equal("river-source", hammer.Single(p => p.name == "piece_dradafen_spring").m_icon.name);
+        Assert.Equal("hot-spring-wild", hammer.Single(p => p.name == "piece_arcanewaters_hotspring_wild").m_icon.name);
+        Assert.Equal("hoe-trench", hoe.Single(p => p.name == "piece_arcanewaters_trench").m_icon.name);
         Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains("rivers and four hot springs registered"));
+        MenuTests.OpenPanel(MenuTests.PlaceSpring());
+        Assert.True(RiverEditor.Open);
         Object.Destroy(plugin.gameObject);
         EngineHost.Step();
+        Assert.False(RiverEditor.Open);
         Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
     }
 }
