@@ -18,10 +18,11 @@ internal static class Host
 
     internal static Player Player => Player.m_localPlayer;
 
-    internal static Plugin Start(Func<float, float, float> height = null, Vector3? at = null)
+    internal static Plugin Start(Func<float, float, float> height = null, Vector3? at = null, bool headless = false)
     {
         height ??= Slope;
         GameHost.StartWorld(height, 30f);
+        if (headless) SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null;
         RiverHoe.StrokeLength = 32f;
         string root = Path.Combine(Path.GetTempPath(), "anw-tests");
         if (Directory.Exists(Path.Combine(root, "config"))) Directory.Delete(Path.Combine(root, "config"), true);

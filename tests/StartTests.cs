@@ -36,4 +36,21 @@ public class StartTests
         Assert.False(RiverEditor.Open);
         Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
     }
+
+    [Fact]
+    public void DedicatedServerBuildsWithoutGraphicsOrSound()
+    {
+        Plugin plugin = Host.Start(headless: true);
+        Piece trench = ZNetScene.instance.GetPrefab("piece_arcanewaters_trench").GetComponent<Piece>();
+        Assert.Equal(ZNetScene.instance.GetPrefab("mud_road").GetComponent<Piece>().m_icon, trench.m_icon);
+        Spring spring = MenuTests.PlaceSpring();
+        GameObject pool = Host.Place("Hammer", "piece_arcanewaters_hotspring_round", new Vector3(-50, 41, -40));
+        EngineHost.Run(2f);
+        Transform river = spring.transform.Find("waterworks_river");
+        Assert.NotNull(river.GetComponentInChildren<WaterVolume>());
+        Assert.False(river.GetComponentInChildren<MeshRenderer>().enabled);
+        Assert.Empty(river.GetComponentsInChildren<AudioSource>());
+        Assert.Empty(pool.GetComponentsInChildren<ParticleSystem>());
+        Assert.Empty(plugin.GetComponentsInChildren<AudioSource>());
+    }
 }
