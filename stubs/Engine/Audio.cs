@@ -32,12 +32,6 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++) this.data[(offsetSamples * channels + i) % this.data.Length] = data[i];
             return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (this.data == null || data == null || offsetSamples < 0) return false;
-            for (int i = 0; i < data.Length; i++) data[i] = this.data[(offsetSamples * channels + i) % this.data.Length];
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour

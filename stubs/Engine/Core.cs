@@ -19,7 +19,6 @@ public class Object
     internal bool dead;
     string nm = "";
     public virtual string name { get => nm; set => nm = value; }
-    public int GetInstanceID() => id;
     static bool Alive(Object o) => o is not null && !o.dead;
     public static implicit operator bool(Object o) => Alive(o);
     public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
@@ -30,7 +29,6 @@ public class Object
 
     public static void Destroy(Object o) { if (Alive(o) && !Loop.doomed.Contains(o)) Loop.doomed.Add(o); }
     public static void DestroyImmediate(Object o) => Loop.Kill(o);
-    public static void DontDestroyOnLoad(Object o) { }
     public static T[] FindObjectsOfType<T>() where T : Object
     {
         var r = new List<T>();
@@ -157,7 +155,6 @@ public sealed class GameObject : Object
     internal Component Attach(Component c) { c.gameObject = this; comps.Add(c); if (c is Collider k) Physics.colliders.Add(k); return c; }
     public GameObject gameObject => this;
     public Transform transform => (Transform)comps[0];
-    public bool activeSelf => self;
     public bool activeInHierarchy => self && (transform.p is null || transform.p.gameObject.activeInHierarchy);
     public bool CompareTag(string t) => tag == t;
     public void SetActive(bool value) { if (self == value) return; self = value; Loop.Sync(this); }
@@ -253,7 +250,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => lp; set => lp = value; }
     public Quaternion localRotation { get => lr; set => lr = value; }
     public Vector3 localScale { get => ls; set => ls = value; }
-    public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
     public Vector3 position { get => p is null ? lp : p.TransformPoint(lp); set => lp = p is null ? value : p.InverseTransformPoint(value); }
     public Quaternion rotation { get => p is null ? lr : p.rotation * lr; set => lr = p is null ? value : Quaternion.Inverse(p.rotation) * value; }
     public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -268,7 +264,6 @@ public class Transform : Component, IEnumerable
         return new(ls.x == 0 ? 0 : v.x / ls.x, ls.y == 0 ? 0 : v.y / ls.y, ls.z == 0 ? 0 : v.z / ls.z);
     }
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     public void LookAt(Transform target) => LookAt(target.position);
     public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 }
@@ -489,7 +484,7 @@ public static class EngineHost
     public static void Step(float dt = .02f) => Loop.Step(dt);
     public static void Run(float seconds, float dt = .02f) { for (int i = Math.Max(1, (int)Math.Ceiling(seconds / dt - 1e-4)); i > 0; i--) Step(dt); }
     public static void Press(KeyCode key) => Input.down.Add(key);
-    public static void Hold(KeyCode key, bool held) { if (held) { if (Input.held.Add(key)) Input.down.Add(key); } else if (Input.held.Remove(key)) Input.up.Add(key); }
+    public static void Hold(KeyCode key, bool held) { if (!held) Input.held.Remove(key); else if (Input.held.Add(key)) Input.down.Add(key); }
     public static void Scroll(float wheel) => Input.wheel = wheel;
 }
 
@@ -497,7 +492,6 @@ public static class Time
 {
     public static float time => (float)Loop.now;
     public static float unscaledTime => (float)Loop.real;
-    public static float realtimeSinceStartup => (float)Loop.real;
     public static float deltaTime { get; internal set; }
     public static float unscaledDeltaTime { get; internal set; }
     public static float fixedDeltaTime { get; set; } = .02f;

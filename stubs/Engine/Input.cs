@@ -40,16 +40,12 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> down = new(), held = new(), up = new();
+        internal static readonly HashSet<KeyCode> down = new(), held = new();
         internal static float wheel;
         public static bool GetKey(KeyCode key) => held.Contains(key) || down.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static Vector2 mouseScrollDelta => new(0f, wheel);
-        public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? wheel : 0f;
-        internal static void EndFrame() { up.Clear(); foreach (var k in down) if (!held.Contains(k)) up.Add(k); down.Clear(); wheel = 0f; }
-        internal static void Clear() { down.Clear(); held.Clear(); up.Clear(); wheel = 0f; }
+        internal static void EndFrame() { down.Clear(); wheel = 0f; }
+        internal static void Clear() { down.Clear(); held.Clear(); wheel = 0f; }
     }
 }

@@ -199,7 +199,6 @@ public record struct Color(float r, float g, float b, float a)
 {
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
     public static Color clear => new(0, 0, 0, 0);
     public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
     public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);

@@ -81,7 +81,6 @@ namespace UnityEngine
         public struct MainModule
         {
             readonly ParticleSystem s; internal MainModule(ParticleSystem s) => this.s = s;
-            public float duration { get => s.length; set => s.length = Mathf.Max(.05f, value); }
             public bool loop { get => s.looping; set => s.looping = value; }
             public bool playOnAwake { get => s.autoPlay; set => s.autoPlay = value; }
             public int maxParticles { get => s.limit; set => s.limit = Mathf.Max(0, value); }
@@ -97,7 +96,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem s; internal EmissionModule(ParticleSystem s) => this.s = s;
             public bool enabled { get => s.emissionOn; set => s.emissionOn = value; }
-            public MinMaxCurve rateOverTime { get => s.rate; set => s.rate = value; }
         }
 
         public struct ShapeModule
@@ -173,7 +171,6 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
         public bool isPlaying { get { Advance(); return playing; } }
-        public bool isEmitting { get { Advance(); return emitting; } }
         public int particleCount { get { Advance(); return deaths.Count; } }
 
         void Advance()

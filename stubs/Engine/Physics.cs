@@ -20,7 +20,6 @@ public abstract class Collider : Component
     [SerializeField] bool on = true, trigger;
     public bool enabled { get => on; set => on = value; }
     public bool isTrigger { get => trigger; set => trigger = value; }
-    public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     public abstract Bounds bounds { get; }
     internal abstract bool Cast(Vector3 o, Vector3 d, float max, out float t, out Vector3 n);
     internal abstract bool Overlaps(Vector3 p, float r);
@@ -111,8 +110,6 @@ public class TerrainCollider : Collider
 public class Rigidbody : Component
 {
     public Vector3 linearVelocity;
-    public bool isKinematic, useGravity = true;
-    public float mass = 1f;
     public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
     public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
@@ -148,9 +145,6 @@ public static class Physics
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
-    public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Candidates(layerMask, queryTriggerInteraction).Where(c => c.Overlaps(position, radius)).ToArray();
     public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Candidates(layerMask, queryTriggerInteraction).Any(c => c.Overlaps(position, radius));
@@ -169,6 +163,5 @@ public struct LayerMask
     public static implicit operator int(LayerMask m) => m.value;
     public static implicit operator LayerMask(int v) => new() { value = v };
     public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
     public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
 }

@@ -308,13 +308,11 @@ namespace UnityEngine
         }
         public T LoadAsset<T>(string name) where T : Object
             => assets.TryGetValue(name, out string shader) && typeof(T).IsAssignableFrom(typeof(Shader)) ? Shader.Find(shader) as T : null;
-        public void Unload(bool unloadAllLoadedObjects) => assets.Clear();
     }
 
     public sealed class Camera : Behaviour
     {
         [field: SerializeField] public DepthTextureMode depthTextureMode { get; set; }
-        [field: SerializeField] public float fieldOfView { get; set; } = 60f;
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
     }
 }

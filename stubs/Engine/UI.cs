@@ -14,7 +14,6 @@ namespace UnityEngine
         public static event WillRenderCanvases willRenderCanvases;
         [field: SerializeField] public RenderMode renderMode { get; set; }
         [field: SerializeField] public int sortingOrder { get; set; }
-        [field: SerializeField] public bool overrideSorting { get; set; }
     }
 }
 
@@ -72,8 +71,6 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         [field: SerializeField] public Color color { get; set; } = Color.white;
-        [field: SerializeField] public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public class Image : Graphic
@@ -85,8 +82,6 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        [field: SerializeField] public bool interactable { get; set; } = true;
-        [field: SerializeField] public Graphic targetGraphic { get; set; }
     }
 
     public class Button : Selectable
@@ -97,37 +92,26 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public class SliderEvent : UnityEvent<float> { }
         [SerializeField] float min, max = 1f, current;
-        [SerializeField] bool whole;
-        [SerializeField] RectTransform fill, handle;
-        [SerializeField] Direction way;
+        [SerializeField] RectTransform handle;
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-        public float minValue { get => min; set { min = value; Set(current, true); } }
-        public float maxValue { get => max; set { max = value; Set(current, true); } }
-        public bool wholeNumbers { get => whole; set { whole = value; Set(current, true); } }
-        public float value { get => whole ? Mathf.Round(current) : current; set => Set(value, true); }
+        public float minValue { get => min; set { min = value; Set(current); } }
+        public float maxValue { get => max; set { max = value; Set(current); } }
+        public float value { get => current; set => Set(value); }
         public float normalizedValue => Mathf.InverseLerp(min, max, value);
-        public RectTransform fillRect { get => fill; set { fill = value; Show(); } }
         public RectTransform handleRect { get => handle; set { handle = value; Show(); } }
-        public Direction direction { get => way; set { way = value; Show(); } }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-        void Set(float input, bool notify)
+        void Set(float input)
         {
             float next = Mathf.Clamp(input, Mathf.Min(min, max), Mathf.Max(min, max));
-            if (whole) next = Mathf.Round(next);
             if (next == current) { Show(); return; }
             current = next;
             Show();
-            if (notify) onValueChanged.Invoke(next);
+            onValueChanged.Invoke(next);
         }
         void Show()
         {
-            bool vertical = way >= Direction.BottomToTop;
-            float n = way == Direction.RightToLeft || way == Direction.TopToBottom ? 1f - normalizedValue : normalizedValue;
-            if (fill) { fill.anchorMin = Vector2.zero; fill.anchorMax = vertical ? new Vector2(1f, n) : new Vector2(n, 1f); }
-            if (handle) { handle.anchorMin = vertical ? new Vector2(0f, n) : new Vector2(n, 0f); handle.anchorMax = vertical ? new Vector2(1f, n) : new Vector2(n, 1f); }
+            if (handle) { handle.anchorMin = new Vector2(normalizedValue, 0f); handle.anchorMax = new Vector2(normalizedValue, 1f); }
         }
     }
 
@@ -138,7 +122,6 @@ namespace UnityEngine.UI
         [field: SerializeField] public Graphic graphic { get; set; }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
         public bool isOn { get => on; set => Set(value, true); }
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
         void Set(bool value, bool notify)
         {
             if (on == value) return;
@@ -157,8 +140,6 @@ namespace TMPro
         [field: UnityEngine.SerializeField] public string text { get; set; } = "";
         [field: UnityEngine.SerializeField] public float fontSize { get; set; } = 36f;
         [field: UnityEngine.SerializeField] public TextAlignmentOptions alignment { get; set; }
-        [field: UnityEngine.SerializeField] public bool richText { get; set; } = true;
-        [field: UnityEngine.SerializeField] public bool enableWordWrapping { get; set; } = true;
     }
 
     public class TextMeshProUGUI : TMP_Text { }

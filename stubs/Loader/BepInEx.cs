@@ -45,7 +45,6 @@ namespace BepInEx
     public static void SetRoot(string dir) => root = dir;
     public static string ConfigPath => Path.Combine(root, "config");
     public static string CachePath => Path.Combine(root, "cache");
-    public static string PluginPath => Path.Combine(root, "plugins");
   }
 }
 
@@ -183,7 +182,6 @@ namespace BepInEx.Configuration
     public KeyCode MainKey { get; }
     public IEnumerable<KeyCode> Modifiers => modifiers ?? Array.Empty<KeyCode>();
     public bool IsDown() => MainKey != default && UnityEngine.Input.GetKeyDown(MainKey) && Modifiers.All(UnityEngine.Input.GetKey);
-    public bool IsPressed() => MainKey != default && UnityEngine.Input.GetKey(MainKey) && Modifiers.All(UnityEngine.Input.GetKey);
     public override string ToString() => MainKey == default ? "Not set" : string.Join(" + ", Modifiers.Append(MainKey));
 
     public static KeyboardShortcut Deserialize(string text)
@@ -204,9 +202,7 @@ namespace BepInEx.Logging
   public class ManualLogSource(string sourceName)
   {
     public string SourceName { get; } = sourceName;
-    public void LogDebug(object data) => Logger.Write("Debug", SourceName, data);
     public void LogInfo(object data) => Logger.Write("Info", SourceName, data);
-    public void LogMessage(object data) => Logger.Write("Message", SourceName, data);
     public void LogWarning(object data) => Logger.Write("Warning", SourceName, data);
     public void LogError(object data) => Logger.Write("Error", SourceName, data);
   }
