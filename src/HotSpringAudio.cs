@@ -23,10 +23,10 @@ internal sealed class HotSpringAudio : MonoBehaviour {
     private void Awake(){
         instance=this;
         if(Headless)return;
-        ambience=Source("Bubbling hot spring",1); music=Source("Hot spring music",0); preview=Source("Hot spring sound preview",0);
+        ambience=Source("Bubbling hot spring",1,transform); music=Source("Hot spring music",0,transform); preview=Source("Hot spring sound preview",0,transform);
     }
-    private AudioSource Source(string name,float spatial){
-        GameObject go=new GameObject(name); go.transform.SetParent(transform,false);
+    internal static AudioSource Source(string name,float spatial,Transform parent){
+        GameObject go=new GameObject(name); go.transform.SetParent(parent,false);
         AudioSource s=go.AddComponent<AudioSource>(); s.playOnAwake=false; s.loop=true; s.spatialBlend=spatial; s.dopplerLevel=0; s.volume=0;
         s.rolloffMode=AudioRolloffMode.Linear; return s;
     }

@@ -199,7 +199,7 @@ public sealed class GardenPiece : MonoBehaviour, Hoverable, Interactable
     {
         AudioClip clip = may && Settings.Track > 0 && !PondNetwork.Headless ? PondNetwork.Clip(Settings.Track) : null;
         if (!ambience && !clip) return;
-        if (!ambience) ambience = PondNetwork.Source("Garden ambience", transform);
+        if (!ambience) ambience = HotSpringAudio.Source("Garden ambience", 1, transform);
         ambience.maxDistance = Settings.Range;
         ambience.volume = Settings.Volume * Plugin.MasterVolume.Value;
         if (ambience.clip == clip) return;

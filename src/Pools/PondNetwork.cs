@@ -86,15 +86,6 @@ public sealed class PondNetwork : MonoBehaviour
         return RiverGardens.JoinPondWater?.Invoke(p, raw) ?? raw;
     }
 
-    internal static AudioSource Source(string name, Transform parent)
-    {
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        AudioSource s = go.AddComponent<AudioSource>();
-        s.playOnAwake = false; s.loop = true; s.spatialBlend = 1; s.dopplerLevel = 0; s.rolloffMode = AudioRolloffMode.Linear;
-        return s;
-    }
-
     /// <summary>Track n's loop (ambience_00n.ogg), or null until it has loaded; the first ask starts the load.</summary>
     internal static AudioClip Clip(int track)
     {
@@ -109,7 +100,7 @@ public sealed class PondNetwork : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        if (!Headless) waterfall = Source("Pool waterfall", transform);
+        if (!Headless) waterfall = HotSpringAudio.Source("Pool waterfall", 1, transform);
     }
 
     private void Update()
