@@ -26,6 +26,7 @@ public class MenuTests
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
         Assert.True(Cursor.visible);
         EngineHost.Press(KeyCode.Escape);
+        Assert.False(ZInput.GetKeyDown(KeyCode.Escape));
         EngineHost.Step();
         Assert.False(RiverEditor.Open);
         Assert.False(Menu.IsVisible());
