@@ -162,20 +162,24 @@ public class HoeTests
     [Fact]
     public void RiverCarriesFloatersShipsAndWaterPieces()
     {
-        Host.Start();
-        Spring spring = SelectedSpring(Vector3.zero);
-        Hoe("trench", 0, 12);
+        // The spring is turned to face +x (downhill), so the river's water volumes are turned under it.
+        Host.Start((x, z) => 40f - .08f * x);
+        Spring spring = Host.Place("Hammer", "piece_dradafen_spring", Vector3.zero, 4).GetComponent<Spring>();
+        EngineHost.Run(2f);
+        Select(spring);
+        Hoe("trench", 12, 0);
         Floating floater = new GameObject("floater", typeof(Floating)).GetComponent<Floating>();
-        floater.transform.position = new Vector3(0, Level(spring, 0, 6) + .3f, 6);
+        floater.transform.position = new Vector3(2, Level(spring, 2, 0) + .3f, 0);
         GameObject ship = new("ship", typeof(Rigidbody), typeof(Ship));
-        ship.transform.position = new Vector3(4.5f, Level(spring, 0, 6) + .5f, 6);
+        ship.transform.position = new Vector3(6, Level(spring, 6, 0) + .5f, -4.5f);
+        ship.transform.rotation = Quaternion.Euler(0, 90, 0);
         EngineHost.Run(3f);
-        Assert.Equal(Level(spring, 0, 6), floater.m_waterLevel, 0.15f);
-        Assert.Equal(Level(spring, 2, 6), ship.transform.position.y, 0.05f);
+        Assert.Equal(Level(spring, 2, 0), floater.m_waterLevel, 0.15f);
+        Assert.Equal(Level(spring, 6, -2), ship.transform.position.y, 0.05f);
         GameObject raft = PrefabManager.Instance.CreateClonedPrefab("raft_floor", "wood_floor");
         raft.GetComponent<Piece>().m_waterPiece = true;
         Assert.True(PieceManager.Instance.AddPiece(new CustomPiece(raft, false, new PieceConfig { PieceTable = "Hammer" })));
-        GameObject placed = Host.Place("Hammer", "raft_floor", new Vector3(0, Level(spring, 0, 8), 8), 0, new Vector3(4, 0, 8));
-        Assert.Equal(Level(spring, 0, 8), placed.transform.position.y, 0.05f);
+        GameObject placed = Host.Place("Hammer", "raft_floor", new Vector3(8, Level(spring, 8, 0), 0), 0, new Vector3(8, 0, -4));
+        Assert.Equal(Level(spring, 8, 0), placed.transform.position.y, 0.05f);
     }
 }

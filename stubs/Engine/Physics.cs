@@ -59,7 +59,7 @@ public class BoxCollider : Collider
     internal override bool Overlaps(Vector3 p, float r)
     {
         Vector3 l = transform.InverseTransformPoint(p), h = Vector3.Max(size, -size) * .5f;
-        return (transform.TransformPoint(Vector3.Min(Vector3.Max(l, center - h), center + h)) - p).sqrMagnitude <= r * r;
+        return (transform.TransformPoint(Vector3.Min(Vector3.Max(l, center - h), center + h)) - transform.TransformPoint(l)).sqrMagnitude <= r * r;
     }
 }
 
