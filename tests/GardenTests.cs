@@ -71,6 +71,13 @@ public class GardenTests
         ZNet.instance.SetTimeOfDay(.9f);
         EngineHost.Run(1f);
         Assert.True(flies.emission.enabled);
+        Mesh positions = flies.shape.mesh;
+        UseSpring(spring);
+        Host.Slide("Channel width", 6);
+        Host.Click("Apply width and depth");
+        EngineHost.Run(1f);
+        Assert.True(flies.shape.mesh && flies.shape.mesh != positions);
+        Assert.False(positions);
     }
 
     [Fact]

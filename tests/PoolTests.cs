@@ -176,7 +176,33 @@ public class PoolTests
     }
 
     [Fact]
-    public void EdgeIsSignedMetresFromTheTurnedOutline()
+    public void NeighbouringPoolsKeepTheirShorelinesOffEachOther()
+    {
+        Host.Start((x, z) => 42f);
+        HotSpring a = Host.Place("Hammer", "piece_arcanewaters_hotspring_round", new Vector3(-2.5f, 0, 0)).GetComponent<HotSpring>();
+        EngineHost.Run(1f);
+        HotSpring b = Host.Place("Hammer", "piece_arcanewaters_hotspring_round", new Vector3(2.5f, 0, 0)).GetComponent<HotSpring>();
+        EngineHost.Run(1f);
+        PondOutline outlineB = PondNetwork.Footprint(b.Pond);
+        // Shoreline ring vertices (outside the pool's own outline) lying well inside the other pool.
+        int Over(HotSpring pool, PondOutline other)
+        {
+            Transform surface = pool.transform.Find("pond_surface");
+            return surface.GetComponent<MeshFilter>().sharedMesh.vertices.Select(surface.TransformPoint)
+                .Count(w => GardenIntegration.Distance(pool.Pond, w) > 1.1f && PondMergeMath.Edge(other, w.x, w.z) < -.3);
+        }
+        Assert.Equal(0, Over(a, outlineB));
+        Assert.Equal(0, Over(b, PondNetwork.Footprint(a.Pond)));
+        Host.Aim(Stone(b).position);
+        Host.Player.SetPieceTable("Hammer");
+        EngineHost.Press(KeyCode.Mouse1);
+        EngineHost.Run(1f);
+        Assert.False(b);
+        Assert.True(Over(a, outlineB) > 0);
+    }
+
+    [Fact]
+    public void EdgeAndTouchFollowTheTurnedOutlines()
     {
         var round = new PondOutline(0, 6, new Vector3(10, 0, 5), Quaternion.identity);
         Assert.Equal(-3, PondMergeMath.Edge(round, 10, 5), 4);
@@ -187,6 +213,14 @@ public class PoolTests
         Assert.Equal(0, PondMergeMath.Edge(oval, 0, -3), 4);
         Assert.Equal(-.5, PondMergeMath.Edge(oval, 0, 2.5), 4);
         Assert.True(PondMergeMath.Edge(oval, 2.5, 0) > 0);
+        // A 0.25 m overlap between the centres' samples, and one off the line between the centres.
+        var wide = new PondOutline(0, 24, new Vector3(-12, 0, 0), Quaternion.identity);
+        Assert.True(PondMergeMath.Touch(wide, new PondOutline(0, 23, new Vector3(11.25f, 0, 0), Quaternion.identity), out _));
+        Assert.False(PondMergeMath.Touch(wide, new PondOutline(0, 23, new Vector3(11.8f, 0, 0), Quaternion.identity), out _));
+        var longOval = new PondOutline(1, 16, Vector3.zero, Quaternion.identity);
+        var kidney = new PondOutline(2, 12, new Vector3(-5.1f, 0, 9), Quaternion.Euler(0, 45, 0));
+        Assert.True(PondMergeMath.Touch(longOval, kidney, out Vector3 join));
+        Assert.True(PondMergeMath.Edge(longOval, join.x, join.z) <= .1 && PondMergeMath.Edge(kidney, join.x, join.z) <= .1);
     }
 
     [Fact]

@@ -2,8 +2,8 @@
  * A pool or River Ambience Stone. Its settings start from the defaults and its controller's, then
  * follow the ZDO. Save only queues an edit and claims ownership; Update writes it once owner, or
  * drops it after 5 s. Whenever a pool's footprint changes, it is dug again, gets a new surface and
- * its control stone moves to the rim; the heightmaps and rivers around it hear of it, and again
- * when it is removed. Both kinds keep their fireflies and garden ambience loop by the settings.
+ * its control stone moves to the rim; the heightmaps, rivers and pools around it hear of it, and
+ * again when it is removed. A river change gives every pool a new surface. Both kinds keep their fireflies and garden ambience loop by the settings.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -45,7 +45,9 @@ public sealed class GardenPiece : MonoBehaviour, Hoverable, Interactable
         Settings = Plugin.DefaultSettings();
         controller?.ConfigureDefaults(Settings);
         Read();
-        if (Live && Shape >= 0) Ponds.Add(this);
+        if (!Live || Shape < 0) return;
+        Ponds.Add(this);
+        RiverGardens.Changed += Resurface;
     }
 
     private void Read()
@@ -112,8 +114,7 @@ public sealed class GardenPiece : MonoBehaviour, Hoverable, Interactable
         touched = area = new Bounds(transform.position, new Vector3(Settings.Width + 8, 40, Settings.Width + 8));
         if (built != null) touched.Encapsulate(old);
         built = now;
-        Drop();
-        surface = PondBuilder.Build(this, controller);
+        Resurface();
         Transform stone = transform.Find("garden_visual/control_stone");
         if (stone)
         {
@@ -142,7 +143,17 @@ public sealed class GardenPiece : MonoBehaviour, Hoverable, Interactable
     {
         Poke();
         if (ClutterSystem.instance) ClutterSystem.instance.ResetGrass(touched.center, Mathf.Max(touched.extents.x, touched.extents.z));
+        // The shorelines of the pools around stop at this one's water: they follow without announcing a change.
+        foreach (GardenPiece pond in Ponds) if (pond != this && pond.area.Intersects(touched)) pond.Resurface();
         RiverGardens.NotifyPondsChanged(touched);
+    }
+
+    /// <summary>A new water surface for the pool as it stands, its shoreline fitted to the water around it now.</summary>
+    private void Resurface()
+    {
+        if (!Live || built == null) return;
+        Drop();
+        surface = PondBuilder.Build(this, controller);
     }
 
     private void Drop()
@@ -207,7 +218,12 @@ public sealed class GardenPiece : MonoBehaviour, Hoverable, Interactable
         if (clip) ambience.Play(); else ambience.Stop();
     }
 
-    internal void Own(Object thing) => owned.Add(thing);
+    /// <summary>Keeps thing until the piece goes; what it replaces goes now.</summary>
+    internal void Own(Object thing, Object replaced = null)
+    {
+        if (replaced && owned.Remove(replaced)) Destroy(replaced);
+        owned.Add(thing);
+    }
 
     public string GetHoverName() => controller != null ? controller.PoolName : GetComponent<Piece>().m_name;
     public string GetHoverText() => GetHoverName() + "\n[<color=yellow><b>E</b></color>] Configure";
@@ -225,6 +241,7 @@ public sealed class GardenPiece : MonoBehaviour, Hoverable, Interactable
     private void OnDestroy()
     {
         Ponds.Remove(this);
+        RiverGardens.Changed -= Resurface;
         Drop();
         foreach (Object thing in owned) if (thing) Destroy(thing);
         touched = area;

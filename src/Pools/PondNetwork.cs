@@ -27,16 +27,23 @@ internal static class PondMergeMath
     internal static double Edge(PondOutline o, double x, double z) => (Distance(o, x, z) - 1) * o.Width * .5;
 
     /// <summary>
-    /// Two outlines touch where a point on the line between their centres lies within 0.1 m of both;
-    /// the join is the point deepest inside both.
+    /// Two outlines touch where a point lies within 0.1 m of both. The points tried are those on the
+    /// line between their centres and those on either outline, about every 0.25 m, so an overlap
+    /// off that line is found too; the join is the point tried deepest inside both.
     /// </summary>
     internal static bool Touch(PondOutline a, PondOutline b, out Vector3 join)
     {
         double best = double.PositiveInfinity;
         join = a.Centre;
-        for (int i = 0; i <= 32; i++)
+        // An outline lies within half its width of its centre.
+        if (new Vector2(a.Centre.x - b.Centre.x, a.Centre.z - b.Centre.z).magnitude > (a.Width + b.Width) * .5f + .2f) return false;
+        var points = new List<Vector3>();
+        for (int i = 0; i <= 32; i++) points.Add(Vector3.Lerp(a.Centre, b.Centre, i / 32f));
+        foreach (PondOutline o in new[] { a, b })
+            for (int i = 0, n = Mathf.CeilToInt(o.Width * 4 * Mathf.PI); i < n; i++)
+                points.Add(o.Centre + o.Rotation * GardenIntegration.Boundary(o.Shape, o.Width, i * 2 * Mathf.PI / n, 1));
+        foreach (Vector3 p in points)
         {
-            Vector3 p = Vector3.Lerp(a.Centre, b.Centre, i / 32f);
             double e = System.Math.Max(Edge(a, p.x, p.z), Edge(b, p.x, p.z));
             if (e < best) { best = e; join = p; }
         }

@@ -142,7 +142,7 @@ namespace DradaFen.Pools
    Mesh positions=new Mesh(){name="River garden firefly positions"};
    positions.SetVertices(points);positions.RecalculateBounds();
   // Vertex mode emits only from these points, not from surfaces.
-  Piece.Own(positions);var shape=particle.shape;shape.shapeType=ParticleSystemShapeType.Mesh;shape.mesh=positions;shape.meshShapeType=ParticleSystemMeshShapeType.Vertex;shape.scale=Vector3.one;
+  var shape=particle.shape;Piece.Own(positions,shape.mesh);shape.shapeType=ParticleSystemShapeType.Mesh;shape.mesh=positions;shape.meshShapeType=ParticleSystemMeshShapeType.Vertex;shape.scale=Vector3.one;
   }
  }
  internal static class WaterfallSoundRules
