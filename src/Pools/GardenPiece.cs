@@ -3,7 +3,8 @@
  * follow the ZDO. Save only queues an edit and claims ownership; Update writes it once owner, or
  * drops it after 5 s. Whenever a pool's footprint changes, it is dug again, gets a new surface and
  * its control stone moves to the rim; the heightmaps, rivers and pools around it hear of it, and
- * again when it is removed. A river change gives every pool a new surface. Both kinds keep their fireflies and garden ambience loop by the settings.
+ * again when it is removed; a river change gives every pool a new surface. Both kinds keep their
+ * fireflies and garden ambience loop by the settings.
  */
 using System.Collections.Generic;
 using UnityEngine;
