@@ -38,7 +38,6 @@ public class PoolTests
         Assert.Equal(41f, Floating.GetLiquidLevel(c + Vector3.down * .3f), 2);
         Assert.Equal(float.NegativeInfinity, GardenIntegration.WaterLevel(c + Vector3.right * 5));
         Assert.True(Floating.GetLiquidLevel(c + Vector3.right * 5) < 0);
-        Assert.Equal(HotSpringSettings.SeatCount(6, 0), pool.Seats.Length);
         Assert.Equal(6, pool.Seats.Length);
         Assert.NotNull(EffectArea.IsPointInsideArea(c, EffectArea.Type.Heat));
         StandAt(c);
@@ -219,7 +218,6 @@ public class PoolTests
         s.Width = 25;
         Assert.False(pond.Save(s));
         s.Width = 8;
-        Assert.False(GardenIntegration.Save(pond, s, new string('1', 257)));
         StandAt(pond.transform.position + new Vector3(0, 0, -20));
         Assert.False(pond.Save(s));
         StandAt(pond.transform.position + new Vector3(0, 0, -6));

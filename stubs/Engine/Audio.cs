@@ -53,11 +53,6 @@ namespace UnityEngine
         public float dopplerLevel { get => doppler; set => doppler = Mathf.Clamp(value, 0f, 5f); }
         public float pitch { get => rate; set { from = Position(); since = Time.unscaledTime; rate = Mathf.Clamp(value, -3f, 3f); } }
         float Position() => playing ? from + (Time.unscaledTime - since) * Mathf.Abs(rate) : from;
-        public float time
-        {
-            get { float p = Position(); return !sound ? 0f : loop ? p % sound.length : Mathf.Min(p, sound.length); }
-            set { from = Mathf.Max(0f, value); since = Time.unscaledTime; }
-        }
         public bool isPlaying => playing && sound && isActiveAndEnabled && (loop || Position() < sound.length);
         public void Play()
         {

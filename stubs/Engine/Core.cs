@@ -42,7 +42,6 @@ public class Object
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, null);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation);
 
     static Object Clone(Object o, Transform parent, bool stays, Vector3? pos, Quaternion? rot)
     {
@@ -61,7 +60,7 @@ public class Object
 
     static GameObject Shell(GameObject s, Dictionary<object, object> map)
     {
-        var g = new GameObject(s.name, s.transform is RectTransform) { layer = s.layer, tag = s.tag };
+        var g = new GameObject(s.name, s.transform is RectTransform) { layer = s.layer };
         g.self = s.self; map[s] = g;
         Transform st = s.transform, t = g.transform;
         t.lp = st.lp; t.lr = st.lr; t.ls = st.ls; map[st] = t;
@@ -140,8 +139,6 @@ public sealed class GameObject : Object
     internal readonly List<Component> comps = new();
     internal bool self = true;
     public int layer;
-    public string tag = "Untagged";
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform)))
     {
         foreach (var t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
@@ -153,10 +150,8 @@ public sealed class GameObject : Object
         Loop.all.Add(this);
     }
     internal Component Attach(Component c) { c.gameObject = this; comps.Add(c); if (c is Collider k) Physics.colliders.Add(k); return c; }
-    public GameObject gameObject => this;
     public Transform transform => (Transform)comps[0];
     public bool activeInHierarchy => self && (transform.p is null || transform.p.gameObject.activeInHierarchy);
-    public bool CompareTag(string t) => tag == t;
     public void SetActive(bool value) { if (self == value) return; self = value; Loop.Sync(this); }
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -178,8 +173,6 @@ public sealed class GameObject : Object
     }
 
     public T GetComponent<T>() { foreach (var c in comps) if (c is T t && !c.dead) return t; return default; }
-    public Component GetComponent(Type type) => comps.FirstOrDefault(c => !c.dead && type.IsInstanceOfType(c));
-    public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
     public T[] GetComponents<T>() => comps.Where(c => !c.dead).OfType<T>().ToArray();
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -202,12 +195,7 @@ public class Component : Object
     public GameObject gameObject { get; internal set; }
     public Transform transform => gameObject.transform;
     public override string name { get => gameObject.name; set => gameObject.name = value; }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-    public bool CompareTag(string t) => gameObject.CompareTag(t);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => gameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
@@ -219,13 +207,10 @@ public class Transform : Component, IEnumerable
     internal readonly List<Transform> kids = new();
     internal Vector3 lp, ls = Vector3.one;
     internal Quaternion lr = Quaternion.identity;
-    public Transform parent { get => p; set => SetParent(value, true); }
-    public Transform root => p is null ? this : p.root;
     public int childCount => kids.Count;
     public Transform GetChild(int index) => kids[index];
     public IEnumerator GetEnumerator() => kids.ToList().GetEnumerator();
     public bool IsChildOf(Transform t) => t is not null && (this == t || p is not null && p.IsChildOf(t));
-    public void SetParent(Transform parent) => SetParent(parent, true);
     public void SetParent(Transform parent, bool worldPositionStays)
     {
         if (parent is not null && parent.IsChildOf(this)) return;
@@ -256,7 +241,6 @@ public class Transform : Component, IEnumerable
     public Vector3 lossyScale => p is null ? ls : Vector3.Scale(p.lossyScale, ls);
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
     public Vector3 TransformPoint(Vector3 v) { v = lp + lr * Vector3.Scale(ls, v); return p is null ? v : p.TransformPoint(v); }
     public Vector3 InverseTransformPoint(Vector3 v)
     {
@@ -264,23 +248,11 @@ public class Transform : Component, IEnumerable
         return new(ls.x == 0 ? 0 : v.x / ls.x, ls.y == 0 ? 0 : v.y / ls.y, ls.z == 0 ? 0 : v.z / ls.z);
     }
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public void LookAt(Transform target) => LookAt(target.position);
-    public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 }
 
 public sealed class RectTransform : Transform
 {
     public Vector2 anchorMin = new(.5f, .5f), anchorMax = new(.5f, .5f), pivot = new(.5f, .5f), sizeDelta = new(100, 100), anchoredPosition;
-    public Vector2 offsetMin
-    {
-        get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
-        set { Vector2 d = value - offsetMin; sizeDelta -= d; anchoredPosition += Vector2.Scale(d, Vector2.one - pivot); }
-    }
-    public Vector2 offsetMax
-    {
-        get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
-        set { Vector2 d = value - offsetMax; sizeDelta += d; anchoredPosition += Vector2.Scale(d, pivot); }
-    }
 }
 
 public class Behaviour : Component
@@ -291,14 +263,12 @@ public class Behaviour : Component
 }
 
 public class YieldInstruction { }
-public sealed class WaitForSeconds : YieldInstruction { internal readonly float s; public WaitForSeconds(float seconds) => s = seconds; }
-public sealed class WaitForSecondsRealtime : YieldInstruction { internal readonly float s; public WaitForSecondsRealtime(float time) => s = time; }
 public class AsyncOperation : YieldInstruction { public virtual bool isDone => true; }
 
 public sealed class Coroutine : YieldInstruction
 {
     internal readonly Stack<IEnumerator> stack = new();
-    internal MonoBehaviour owner; internal object wait; internal int frame; internal double until; internal bool done;
+    internal MonoBehaviour owner; internal object wait; internal int frame; internal bool done;
 }
 
 public class MonoBehaviour : Behaviour
@@ -332,8 +302,6 @@ public class MonoBehaviour : Behaviour
     public void InvokeRepeating(string methodName, float time, float repeatRate) => Loop.invokes.Add(new() { m = this, name = methodName, due = Loop.now + time, rate = repeatRate });
     public void CancelInvoke() => Loop.invokes.RemoveAll(c => ReferenceEquals(c.m, this));
     public void CancelInvoke(string methodName) => Loop.invokes.RemoveAll(c => ReferenceEquals(c.m, this) && c.name == methodName);
-    public bool IsInvoking() => Loop.invokes.Exists(c => ReferenceEquals(c.m, this));
-    public bool IsInvoking(string methodName) => Loop.invokes.Exists(c => ReferenceEquals(c.m, this) && c.name == methodName);
 
     public Coroutine StartCoroutine(IEnumerator routine)
     {
@@ -344,8 +312,6 @@ public class MonoBehaviour : Behaviour
         if (!c.done) Loop.routines.Add(c);
         return c;
     }
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-    public void StopCoroutine(IEnumerator routine) { foreach (var c in Loop.routines) if (ReferenceEquals(c.owner, this) && c.stack.Contains(routine)) c.done = true; }
     public void StopAllCoroutines() { foreach (var c in Loop.routines) if (ReferenceEquals(c.owner, this)) c.done = true; }
 }
 
@@ -428,14 +394,12 @@ static class Loop
             object y = top.Current;
             if (y is IEnumerator inner) { c.stack.Push(inner); continue; }
             c.wait = y; c.frame = Time.frameCount;
-            c.until = y is WaitForSeconds w ? now + w.s : y is WaitForSecondsRealtime r ? real + r.s : 0;
             return;
         }
     }
 
     static bool Ready(Coroutine c) => Time.frameCount > c.frame && c.wait switch
     {
-        WaitForSeconds or WaitForSecondsRealtime => (c.wait is WaitForSeconds ? now : real) >= c.until - 1e-6,
         AsyncOperation a => a.isDone,
         Coroutine o => o.done,
         _ => true,
@@ -498,13 +462,12 @@ public static class Time
     public static int frameCount { get; internal set; }
 }
 
-public enum LogType { Error, Assert, Warning, Log, Exception }
+public enum LogType { Error, Assert, Exception }
 
 public static class Application
 {
     public delegate void LogCallback(string condition, string stackTrace, LogType type);
     public static event LogCallback logMessageReceived;
-    public static bool isPlaying => true;
     internal static void Write(LogType type, string text, string trace = "")
     {
         System.Console.WriteLine("[" + type + "] " + text);
@@ -514,8 +477,6 @@ public static class Application
 
 public static class Debug
 {
-    public static void Log(object message) => Application.Write(LogType.Log, message?.ToString());
-    public static void LogWarning(object message) => Application.Write(LogType.Warning, message?.ToString());
     public static void LogError(object message) => Application.Write(LogType.Error, message?.ToString());
     public static void LogException(Exception e) => Application.Write(LogType.Exception, e.ToString(), e.StackTrace);
 }

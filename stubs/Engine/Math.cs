@@ -8,7 +8,6 @@ public struct Vector3 : IEquatable<Vector3>
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) : this(x, y, 0f) { }
     public static Vector3 zero => default;
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
@@ -36,8 +35,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator /(Vector3 a, float f) => new(a.x / f, a.y / f, a.z / f);
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.999999e-11f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
     public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
     public override bool Equals(object o) => o is Vector3 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
@@ -47,7 +44,6 @@ public struct Vector3 : IEquatable<Vector3>
 public record struct Vector2(float x, float y)
 {
     public static Vector2 zero => default;
-    public static Vector2 one => new(1, 1);
     public static Vector2 down => new(0, -1);
     public static Vector2 right => new(1, 0);
     public float sqrMagnitude => x * x + y * y;
@@ -55,7 +51,6 @@ public record struct Vector2(float x, float y)
     public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this * (1f / m) : zero; } }
     public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float f) => new(a.x * f, a.y * f);
@@ -121,19 +116,16 @@ public struct Quaternion
 public static class Mathf
 {
     public const float PI = MathF.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity,
-        NegativeInfinity = float.NegativeInfinity, Epsilon = float.Epsilon;
+        Epsilon = float.Epsilon;
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Pow(float f, float p) => MathF.Pow(f, p);
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
     public static float Min(float a, float b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static float Min(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (float f in v) m = Min(m, f); return m; }
     public static float Max(params float[] v) { float m = v.Length > 0 ? v[0] : 0; foreach (float f in v) m = Max(m, f); return m; }
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
     public static float Floor(float f) => MathF.Floor(f);

@@ -57,7 +57,6 @@ namespace UnityEngine
         {
             public float constantMin, constantMax, curveMultiplier;
             public AnimationCurve curve;
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public MinMaxCurve(float constant) : this(constant, constant) { }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = 1f; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = 0f; curveMultiplier = multiplier; this.curve = curve; }
@@ -106,7 +105,6 @@ namespace UnityEngine
             public Mesh mesh { get => s.shapeMesh; set => s.shapeMesh = value; }
             public ParticleSystemMeshShapeType meshShapeType { get => s.meshShape; set => s.meshShape = value; }
             public Vector3 scale { get => s.shapeScale; set => s.shapeScale = value; }
-            public float radius { get => s.radius; set => s.radius = value; }
         }
 
         public struct CollisionModule
@@ -155,7 +153,6 @@ namespace UnityEngine
         [SerializeField] Mesh shapeMesh;
         [SerializeField] ParticleSystemMeshShapeType meshShape;
         [SerializeField] Vector3 shapeScale = Vector3.one;
-        [SerializeField] float radius = 1f;
 
         readonly List<float> deaths = new List<float>();
         bool playing, emitting, awake;
@@ -209,8 +206,6 @@ namespace UnityEngine
                 if (s.deaths.Count == 0) s.playing = false;
             }
         }
-
-        public void Clear(bool withChildren = true) { foreach (var s in Systems(withChildren)) { s.Advance(); s.deaths.Clear(); } }
 
         public void Emit(int count) { Advance(); Spawn(count, Time.time, Time.time); }
         public void Emit(EmitParams emitParams, int count) => Emit(count);

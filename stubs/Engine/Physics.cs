@@ -12,7 +12,6 @@ public struct RaycastHit
     public Vector3 point, normal;
     public float distance;
     public Collider collider;
-    public Transform transform => collider ? collider.transform : null;
 }
 
 public abstract class Collider : Component
@@ -110,14 +109,12 @@ public class TerrainCollider : Collider
 public class Rigidbody : Component
 {
     public Vector3 linearVelocity;
-    public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
     public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 }
 
 public static class Physics
 {
-    public const int DefaultRaycastLayers = ~(1 << 2), AllLayers = ~0, IgnoreRaycastLayer = 1 << 2;
+    public const int DefaultRaycastLayers = ~(1 << 2);
     public static bool queriesHitTriggers { get; set; } = true;
     internal static readonly List<Collider> colliders = new();
 
@@ -141,9 +138,6 @@ public static class Physics
     public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
     public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -159,9 +153,6 @@ public struct LayerMask
         foreach (var (n, i) in new[] { ("Default", 0), ("Water", 4), ("UI", 5), ("character", 9), ("piece", 10), ("terrain", 11), ("item", 12), ("ghost", 13),
             ("character_trigger", 14), ("static_solid", 15), ("piece_nonsolid", 16), ("WaterVolume", 22), ("vehicle", 28) }) names[i] = n;
     }
-    public int value;
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int v) => new() { value = v };
     public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
     public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | 1 << l);
 }

@@ -66,7 +66,6 @@ namespace UnityEngine
             tri = (int[])triangles.Clone();
             RecalculateBounds();
         }
-        public void Clear() { v = new Vector3[0]; n = new Vector3[0]; c = new Color[0]; t = new Vector4[0]; tri = new int[0]; for (int i = 0; i < 4; i++) uvs[i] = new Vector2[0]; bounds = default; }
         public void RecalculateBounds()
         {
             if (v.Length == 0) { bounds = default; return; }
@@ -118,7 +117,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         [SerializeField] Material[] mats = new Material[0];
-        Material owned;
         [field: SerializeField] public bool enabled { get; set; } = true;
         [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         [field: SerializeField] public bool receiveShadows { get; set; } = true;
@@ -127,11 +125,6 @@ namespace UnityEngine
         [field: SerializeField] public Transform probeAnchor { get; set; }
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])mats.Clone(); set => mats = (Material[])value.Clone(); }
-        public Material material
-        {
-            get { if (sharedMaterial && sharedMaterial != owned) sharedMaterial = owned = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" }; return sharedMaterial; }
-            set => sharedMaterial = value;
-        }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -174,7 +167,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => props.ContainsKey(name);
         T Get<T>(string name, T fallback) => props.TryGetValue(name, out var value) && value is T typed ? typed : fallback;
         public void SetFloat(string name, float value) => props[name] = value;
-        public float GetFloat(string name) => Get(name, 0f);
         public void SetColor(string name, Color value) => props[name] = value;
         public Color GetColor(string name) => Get(name, default(Color));
         public void SetTexture(string name, Texture value) => props[name] = value;
@@ -313,6 +305,5 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         [field: SerializeField] public DepthTextureMode depthTextureMode { get; set; }
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
     }
 }

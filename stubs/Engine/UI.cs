@@ -26,8 +26,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.RemoveAll(c => c == call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (var call in calls.ToArray()) call(); }
     }
 
@@ -35,8 +33,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.RemoveAll(c => c == call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke(T0 arg0) { foreach (var call in calls.ToArray()) call(arg0); }
     }
 }
@@ -44,16 +40,6 @@ namespace UnityEngine.Events
 namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour { }
-
-    public class EventSystem : UIBehaviour
-    {
-        static readonly List<EventSystem> systems = new List<EventSystem>();
-        public static EventSystem current => systems.Count > 0 ? systems[0] : null;
-        void OnEnable() => systems.Add(this);
-        void OnDisable() => systems.Remove(this);
-    }
-
-    public class StandaloneInputModule : UIBehaviour { }
 }
 
 namespace UnityEngine.UI
@@ -73,12 +59,7 @@ namespace UnityEngine.UI
         [field: SerializeField] public Color color { get; set; } = Color.white;
     }
 
-    public class Image : Graphic
-    {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        [field: SerializeField] public Sprite sprite { get; set; }
-        [field: SerializeField] public Type type { get; set; }
-    }
+    public class Image : Graphic { }
 
     public class Selectable : UIBehaviour
     {

@@ -34,21 +34,15 @@ public class ZDO
     public bool IsOwner() => m_owner == ZNet.s_uid;
     public void SetOwner(long uid) => m_owner = uid;
     T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public void Set(int hash, string value) => m_values[hash] = value;
     public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, bool value) => m_values[hash] = value ? 1 : 0;
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
 }
 

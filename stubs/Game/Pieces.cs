@@ -6,13 +6,11 @@ using UnityEngine;
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 public class Piece : MonoBehaviour
@@ -67,7 +65,6 @@ public class Chair : MonoBehaviour, Hoverable, Interactable
     public Vector3 m_detachOffset = new(0f, .5f, 0f);
 
     public string GetHoverText() => IsInUse() ? m_name : m_name + "\n[<color=yellow><b>E</b></color>] Sit";
-    public string GetHoverName() => m_name;
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -76,8 +73,6 @@ public class Chair : MonoBehaviour, Hoverable, Interactable
         player.AttachStart(this);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     public bool IsInUse()
     {

@@ -266,7 +266,7 @@ public static partial class GameHost
 
     internal static void CreateGui()
     {
-        new GameObject("Main Camera", typeof(Camera), typeof(GameCamera)) { tag = "MainCamera" };
+        new GameObject("Main Camera", typeof(Camera), typeof(GameCamera));
         new GameObject("GUI", typeof(Hud), typeof(Menu), typeof(InventoryGui), typeof(Console), typeof(Chat), typeof(MessageHud));
     }
 }
