@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: canvases, UI widgets and their events, the event system and text.
+// Stand-in for the Unity engine: canvases, UI widgets and their events, and text.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
