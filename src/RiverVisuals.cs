@@ -49,7 +49,7 @@ namespace DradaFen
             finally
             {
                 (work as IDisposable)?.Dispose();
-                if (!success && go) UnityEngine.Object.Destroy(go);
+                if (!success && go) { foreach (var o in rv.owned) if (o) UnityEngine.Object.Destroy(o); UnityEngine.Object.Destroy(go); }
             }
         }
         internal static void RebuildNearby(Spring owner, Route oldRoute = null)
@@ -337,7 +337,7 @@ namespace DradaFen
             audio = source.AddComponent<AudioSource>(); audio.playOnAwake = false; audio.loop = true; audio.spatialBlend = 1f;
             audio.rolloffMode = AudioRolloffMode.Linear; audio.minDistance = 2f; audio.maxDistance = 24f;
             audio.dopplerLevel = 0f;
-            renderers = GetComponentsInChildren<Renderer>();
+            renderers = GetComponentsInChildren<Renderer>(true);
         }
         private void AddVolume(MeshRenderer renderer)
         {

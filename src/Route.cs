@@ -60,7 +60,7 @@ internal sealed class Route
         && Length <= MaxLength + 0.01f;
     internal string Encode() => "5|" + Width.ToString("R", Culture) + "|" + Depth.ToString("R", Culture) + "|" + (Mouth ? "1" : "0") + "|" +
         string.Join(";", Points.Select((p, i) => p.X.ToString("R", Culture) + "," + p.Y.ToString("R", Culture) + "," + p.Z.ToString("R", Culture) + "," + p.Parent.ToString(Culture) + "," + (IsOutlet(i) ? "1" : "0"))) +
-        "|" + Volume.ToString("R", Culture) + "|" + Sound.ToString() + "|" + Whitewater.ToString("R", Culture) + "|" + (Mud ? "1" : "0") + "|" +
+        "|" + Volume.ToString("R", Culture) + "|" + Sound.ToString(Culture) + "|" + Whitewater.ToString("R", Culture) + "|" + (Mud ? "1" : "0") + "|" +
         string.Join(";", BankStrokes.Select(p => p.X.ToString("R", Culture) + "," + p.Z.ToString("R", Culture))) + "|" +
         string.Join(",", ClosedEnds.OrderBy(i => i));
     internal static bool TryDecode(string raw, out Route route)

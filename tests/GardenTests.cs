@@ -16,15 +16,21 @@ public class GardenTests
     // A River Source with a 48 m downhill section along x 0, and a River Ambience Stone 4 m beside it at z 24.
     static (Spring, GardenPiece) RiverWithStone()
     {
+        Spring spring = River();
+        GameObject stone = Host.Place("Hammer", "piece_arcanewaters_river_ambience", new Vector3(4, 0, 24), 0, new Vector3(7, 0, 24));
+        EngineHost.Run(1f);
+        return (spring, stone.GetComponent<GardenPiece>());
+    }
+
+    static Spring River()
+    {
         Spring spring = MenuTests.PlaceSpring();
         MenuTests.OpenPanel(spring);
         Host.Slide("Automatic downhill section", 48);
         Host.Click("Create downhill section");
         EngineHost.Run(1f);
         Host.Click("Close");
-        GameObject stone = Host.Place("Hammer", "piece_arcanewaters_river_ambience", new Vector3(4, 0, 24), 0, new Vector3(7, 0, 24));
-        EngineHost.Run(1f);
-        return (spring, stone.GetComponent<GardenPiece>());
+        return spring;
     }
 
     static void UseSpring(Spring spring) => Host.Use(spring.transform.Find("spring_stones").GetChild(0).position);
@@ -81,7 +87,7 @@ public class GardenTests
     }
 
     [Fact]
-    public void AmbienceStoneRefusesWhatItCannotSaveAndGoesDarkWithoutItsRiver()
+    public void AmbienceStoneRefusesWhatItCannotSaveAndGoesDarkUntilARiverReturns()
     {
         Host.Start();
         (Spring spring, GardenPiece stone) = RiverWithStone();
@@ -107,6 +113,9 @@ public class GardenTests
         EngineHost.Run(1f);
         Assert.False(spring);
         Assert.False(flies.emission.enabled);
+        UnityEngine.Object.Destroy(Host.Find<PrivateArea>("guard_stone").gameObject);
+        River();
+        Assert.True(flies.emission.enabled);
     }
 
     static float Terrace(float x, float z) => z < 0 ? (x < 10 ? 40.5f : 42f) : 40f;

@@ -156,6 +156,10 @@ public class RiverTests
         string With(int i, string v) { string[] p = (string[])parts.Clone(); p[i] = v; return string.Join("|", p); }
         Assert.True(Route.TryDecode(With(10, (route.Points.Count - 1).ToString()), out Route ended) && ended.ClosedEnds.Count == 1);
         Assert.True(Route.TryDecode(With(4, "0,-0.35,0,-1,0;0,-0.5,2,-1,0"), out _));
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("sv-SE");
+        route.Sound = -1;
+        Assert.True(Route.TryDecode(route.Encode(), out back) && back.Sound == -1);
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
         foreach (string bad in new[] { null, "", With(0, "6"), code + "|", With(1, "13"), With(1, "x"), With(6, "3"), With(8, "2"), With(10, "0"),
             With(4, "0,-0.35,0,-1,0;0,0.5,2,-1,0"), With(4, "0,-0.35,0,-1,0;0,-0.5,9,-1,0"), With(4, "1,-0.35,0,-1,0;1,-0.5,2,-1,0") })
             Assert.False(Route.TryDecode(bad, out _), bad);

@@ -200,9 +200,8 @@ public sealed class GardenPiece : MonoBehaviour, Hoverable, Interactable
     {
         if (!fireflies || !section) return;
         ParticleSystem.EmissionModule emission = fireflies.emission;
-        emission.enabled = true;
         section.Configure(fireflies);
-        // Configure turns emission off where the stone has no river spans.
+        // Configure turns emission off where the stone has no river spans, on where it has some.
         riverless = !emission.enabled;
         next = 0;
     }

@@ -120,8 +120,9 @@ namespace DradaFen.Pools
   internal bool Contains(Vector3 p){foreach(RiverGardens.Span span in spans)if(span.Contains(p))return true;return false;}
   internal void Configure(ParticleSystem particle)
   {
-   // Without spans, emission is turned off and the shape is left unchanged.
+   // Without spans, emission is turned off and the shape is left unchanged; with spans it is turned on.
    if(spans.Count==0){var off=particle.emission;off.enabled=false;return;}
+   var on=particle.emission;on.enabled=true;
    var points=new System.Collections.Generic.List<Vector3>();
    foreach(RiverGardens.Span span in spans)
    {
