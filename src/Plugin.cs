@@ -22,7 +22,7 @@ public sealed class Plugin : BaseUnityPlugin
     internal static ManualLogSource Log;
     internal static Material Water;
     internal static ConfigEntry<KeyboardShortcut> AddPoint, Finish;
-    internal static ConfigEntry<float> Volume, MasterVolume, TallWaterfallHeight;
+    internal static ConfigEntry<float> Volume, AmbienceVolume, TallWaterfallHeight;
 
     internal static GardenSettings DefaultSettings() => new();
 
@@ -63,7 +63,7 @@ public sealed class Plugin : BaseUnityPlugin
     {
         Log = Logger;
         GardenBridge.Register();
-        MasterVolume = Config.Bind("Audio", "AmbienceVolume", 1f, new ConfigDescription("Local pool and river ambience volume.", new AcceptableValueRange<float>(0f, 1f)));
+        AmbienceVolume = Config.Bind("Audio", "AmbienceVolume", 1f, new ConfigDescription("Local pool and river ambience volume.", new AcceptableValueRange<float>(0f, 1f)));
         TallWaterfallHeight = Config.Bind("Audio", "TallWaterfallHeight", 1.5f, new ConfigDescription("Pool waterfall sound switch height.", new AcceptableValueRange<float>(.25f, 10f)));
         gameObject.AddComponent<GardenEditor>();
         gameObject.AddComponent<PondNetwork>();

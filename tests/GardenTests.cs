@@ -124,7 +124,7 @@ public class GardenTests
     public void PoolsPlayTheirAmbienceAndWaterfalls()
     {
         Host.Start(Terrace);
-        Plugin.MasterVolume.Value = .5f;
+        Plugin.AmbienceVolume.Value = .5f;
         try
         {
             GardenPiece a = Pool(0, -3);
@@ -159,7 +159,7 @@ public class GardenTests
             EngineHost.Run(1f);
             Assert.Equal("ambience_010.ogg", fall.clip.name);
         }
-        finally { Plugin.MasterVolume.Value = 1f; }
+        finally { Plugin.AmbienceVolume.Value = 1f; }
     }
 
     [Fact]

@@ -14,7 +14,7 @@ public class StartTests
         Assert.Equal(KeyCode.F8, Plugin.AddPoint.Value.MainKey);
         Assert.Equal(KeyCode.F9, Plugin.Finish.Value.MainKey);
         Assert.Equal(.25f, Plugin.Volume.Value);
-        Assert.Equal(1f, Plugin.MasterVolume.Value);
+        Assert.Equal(1f, Plugin.AmbienceVolume.Value);
         Assert.Equal(1.5f, Plugin.TallWaterfallHeight.Value);
         Assert.Contains(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.Guid));
         var hammer = ZNetScene.instance.GetPrefab("_HammerPieceTable").GetComponent<PieceTable>().m_pieces.Select(p => p.GetComponent<Piece>()).ToList();

@@ -212,7 +212,7 @@ public sealed class GardenPiece : MonoBehaviour, Hoverable, Interactable
         if (!ambience && !clip) return;
         if (!ambience) ambience = HotSpringAudio.Source("Garden ambience", 1, transform);
         ambience.maxDistance = Settings.Range;
-        ambience.volume = Settings.Volume * Plugin.MasterVolume.Value;
+        ambience.volume = Settings.Volume * Plugin.AmbienceVolume.Value;
         if (ambience.clip == clip) return;
         ambience.clip = clip;
         if (clip) ambience.Play(); else ambience.Stop();

@@ -133,7 +133,7 @@ public sealed class PondNetwork : MonoBehaviour
         {
             waterfall.transform.position = at;
             waterfall.maxDistance = upper.Settings.WaterfallRange;
-            waterfall.volume = upper.Settings.WaterfallVolume * Plugin.MasterVolume.Value;
+            waterfall.volume = upper.Settings.WaterfallVolume * Plugin.AmbienceVolume.Value;
         }
         if (waterfall.clip == clip) return;
         waterfall.clip = clip;
