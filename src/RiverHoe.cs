@@ -16,8 +16,8 @@ namespace DradaFen;
     internal static Spring Selected;
     internal static void Register() { Add("start", "River Start", "Choose the point on a selected river where the next trench starts. Use this to create a branch."); Add("trench", "River Trench", "Extend the selected river toward this point. Hold Alt and scroll to shrink or enlarge the trench reach (4-64 metres)."); Add("deepen", "Deepen River", "Deepen the selected riverbed by 0.4 metres without lowering its water. Maximum 8 metres."); Add("shallow", "Shallower River", "Reduce the selected river's excavation depth by 0.4 metres."); Add("smooth", "Smooth River Banks", "Soften the selected river bank in an 8 metre brush around the aimed point. Use at merges and along steep banks; water level stays unchanged."); Add("unsmooth", "Undo Bank Smoothing", "Undo the latest smoothing stroke in the selected river section."); Add("undo", "Undo River", "Remove the most recently added segment from the selected river."); Add("configure", "Configure River", "Aim at a river branch to configure its width, depth, sound and whitewater."); Add("end", "End River Branch", "Aim at a branch endpoint to stop expansion of that branch only."); Add("reopen", "Reopen River End", "Aim at a manually ended branch to allow expansion again. Natural-water outlets remain connected."); }
     private static void Add(string mode, string name, string description) { string prefab = "piece_arcanewaters_" + mode; GameObject clone = PrefabManager.Instance.CreateClonedPrefab(prefab, "mud_road"); Piece piece = clone.GetComponent<Piece>(); piece.m_craftingStation = null; piece.m_resources = Array.Empty<Piece.Requirement>(); piece.m_icon = HoeIcons.Create(mode, piece.m_icon); if (!PieceManager.Instance.AddPiece(new CustomPiece(clone, false, new PieceConfig { Enabled = true, Name = name, Description = description, PieceTable = "Hoe", Category = "Landscaping" }))) throw new InvalidOperationException("Hoe tool registration failed: " + name); piece.m_enabled = false; Modes[prefab] = mode; Pieces.Add(piece); }
-    internal static void Unlock(Player player) { if (!player || player != Player.m_localPlayer) return; if (!((Humanoid)player).HaveUniqueKey(Key)) ((Humanoid)player).AddUniqueKey(Key); foreach (Piece piece in Pieces) { piece.m_enabled = true; AccessTools.Method(typeof(Player), "AddKnownPiece").Invoke(player, new object[] { piece }); } AccessTools.Method(typeof(Player), "UpdateAvailablePiecesList").Invoke(player, null); }
-    [HarmonyPatch(typeof(Player), "UpdateAvailablePiecesList")] static class Availability { static void Prefix(Player __instance) { if (__instance != Player.m_localPlayer) return; foreach (Piece piece in Pieces) piece.m_enabled = ((Humanoid)__instance).HaveUniqueKey(Key); } }
+    internal static void Unlock(Player player) { if (!player || player != Player.m_localPlayer) return; if (!player.HaveUniqueKey(Key)) player.AddUniqueKey(Key); foreach (Piece piece in Pieces) { piece.m_enabled = true; AccessTools.Method(typeof(Player), "AddKnownPiece").Invoke(player, new object[] { piece }); } AccessTools.Method(typeof(Player), "UpdateAvailablePiecesList").Invoke(player, null); }
+    [HarmonyPatch(typeof(Player), "UpdateAvailablePiecesList")] static class Availability { static void Prefix(Player __instance) { if (__instance != Player.m_localPlayer) return; foreach (Piece piece in Pieces) piece.m_enabled = __instance.HaveUniqueKey(Key); } }
     internal static void Select(Spring spring) { Selected = spring; start = spring.Route?.EditableTip ?? -1; if (spring.CanEdit()) Unlock(Player.m_localPlayer); }
     private static bool Ready() { if (!Selected || !Selected.Live || Selected.Route == null) { Say("Use E on a River Source and select it for hoe tools first."); return false; } if (Selected.Busy) { Say("Wait for the previous river change to save."); return false; } if (!Selected.CanEdit()) { Say("This river is too far away or crosses protected land."); return false; } return true; }
     private static void Say(string text) { if (Player.m_localPlayer) Player.m_localPlayer.Message(MessageHud.MessageType.Center, text); }
@@ -89,7 +89,7 @@ namespace DradaFen;
       if (mode == "start" || mode == "end" || mode == "reopen") {
         Vector3 local = position - Selected.transform.position;
         float distance = float.PositiveInfinity; int nearest = -1;
-        for (int n = 0; n < edited.Points.Count; n++) { float dx = Node.Distance(edited.Points[n], new Node(local.x, 0, local.z, -1, false)); if (dx < distance) { distance = dx; nearest = n; } }
+        for (int n = 0; n < edited.Points.Count; n++) { float d = Node.Distance(edited.Points[n], new Node(local.x, 0, local.z, -1, false)); if (d < distance) { distance = d; nearest = n; } }
         if (distance > edited.Width * 0.5f + 2) { Say("Aim at the selected river to choose a branch point."); return false; }
         start = nearest;
         if (mode != "start") {
@@ -120,7 +120,7 @@ namespace DradaFen;
     // Show the trench reach around the point the next trench stroke starts from.
     [HarmonyPatch(typeof(Player), "UpdatePlacementGhost")] static class SizePreview { static void Postfix(Player __instance, GameObject ___m_placementGhost) { if (__instance != Player.m_localPlayer || !___m_placementGhost || !Selected || Selected.Route == null || !Modes.TryGetValue(___m_placementGhost.name, out string mode) || mode != "trench") return; int tip = start >= 0 && start < Selected.Route.Points.Count ? start : Selected.Route.EditableTip; if (tip < 0) return; RiverReachPreview preview = ___m_placementGhost.GetComponent<RiverReachPreview>(); if (!preview) preview = ___m_placementGhost.AddComponent<RiverReachPreview>(); preview.Show(Selected.transform.position + GardenBridge.V(Selected.Route.Points[tip]), StrokeLength); } }
     [HarmonyPatch(typeof(Player), "PlacePiece")] static class BuiltSpring { static void Postfix(Player __instance, Piece piece) { if (piece && piece.GetComponent<Spring>()) Unlock(__instance); } }
-    [HarmonyPatch(typeof(Player), "TryPlacePiece")] static class HoeStroke { static bool Prefix(Player __instance, Piece piece, ref bool __result) { if (!piece || !Modes.TryGetValue(piece.gameObject.name, out string mode)) return true; __result = false; if (__instance != Player.m_localPlayer || !((Humanoid)__instance).HaveUniqueKey(Key)) return false; AccessTools.Method(typeof(Player), "UpdatePlacementGhost").Invoke(__instance, new object[] { true }); GameObject ghost = AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(__instance) as GameObject; Player.PlacementStatus status = (Player.PlacementStatus)AccessTools.Field(typeof(Player), "m_placementStatus").GetValue(__instance); if (!ghost || !ghost.activeInHierarchy || status != Player.PlacementStatus.Valid) { Say("Aim at valid, unprotected terrain within hoe reach."); return false; } __result = Use(mode, ghost.transform.position); return false; } }
+    [HarmonyPatch(typeof(Player), "TryPlacePiece")] static class HoeStroke { static bool Prefix(Player __instance, Piece piece, ref bool __result) { if (!piece || !Modes.TryGetValue(piece.gameObject.name, out string mode)) return true; __result = false; if (__instance != Player.m_localPlayer || !__instance.HaveUniqueKey(Key)) return false; AccessTools.Method(typeof(Player), "UpdatePlacementGhost").Invoke(__instance, new object[] { true }); GameObject ghost = AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(__instance) as GameObject; Player.PlacementStatus status = (Player.PlacementStatus)AccessTools.Field(typeof(Player), "m_placementStatus").GetValue(__instance); if (!ghost || !ghost.activeInHierarchy || status != Player.PlacementStatus.Valid) { Say("Aim at valid, unprotected terrain within hoe reach."); return false; } __result = Use(mode, ghost.transform.position); return false; } }
   }
 
 // Joins the routes of connected spring sections into one route whose shared knots are merged.
@@ -131,17 +131,17 @@ namespace DradaFen;
       int Find(Node n) { for (int i = 0; i < r.Points.Count; i++) { Node q = r.Points[i]; if (Node.Distance(n, q) < 0.02f && System.Math.Abs(n.Y - q.Y) < 0.02f) return i; } return -1; }
       var unclaimed = new List<(Route Route, Node Offset)>(sections); unclaimed.Reverse();
       bool merged = true;
-      while (unclaimed.Count > 0 & merged) {
+      while (unclaimed.Count > 0 && merged) {
         merged = false;
         for (int u = unclaimed.Count - 1; u >= 0; u--) {
           (Route Route, Node Offset) section = unclaimed[u];
-          Route x = section.Route; Node O = section.Offset;
-          Node World(Node n) => new(n.X + O.X, n.Y + O.Y, n.Z + O.Z, -1, false);
-          int root = Find(World(x.Points[0]));
+          Route route = section.Route; Node offset = section.Offset;
+          Node World(Node n) => new(n.X + offset.X, n.Y + offset.Y, n.Z + offset.Z, -1, false);
+          int root = Find(World(route.Points[0]));
           if (r.Points.Count > 0 && root < 0) continue; // Sections join only once their start lies on the combined route.
-          if (root < 0) { root = 0; r.Points.Add(World(x.Points[0])); }
-          int[] id = new int[x.Points.Count]; id[0] = root;
-          for (int i = 1; i < x.Points.Count; i++) { Node n = World(x.Points[i]); int existing = Find(n); if (existing >= 0) { id[i] = existing; } else { id[i] = r.Points.Count; r.Points.Add(new Node(n.X, n.Y, n.Z, id[x.Parent(i)], x.IsOutlet(i))); } }
+          if (root < 0) { root = 0; r.Points.Add(World(route.Points[0])); }
+          int[] id = new int[route.Points.Count]; id[0] = root;
+          for (int i = 1; i < route.Points.Count; i++) { Node n = World(route.Points[i]); int existing = Find(n); if (existing >= 0) { id[i] = existing; } else { id[i] = r.Points.Count; r.Points.Add(new Node(n.X, n.Y, n.Z, id[route.Parent(i)], route.IsOutlet(i))); } }
           unclaimed.RemoveAt(u); merged = true;
         }
       }
@@ -187,10 +187,10 @@ namespace DradaFen;
       HashSet<Spring> pending = new(all);
       // Each connected group is anchored at its highest source.
       while (pending.Count > 0) {
-        List<Spring> first = new() { pending.First() }; pending.Remove(first[0]);
-        for (int n = 0; n < first.Count; n++) foreach (Spring other in pending.ToArray()) if (Connected(first[n], other)) { first.Add(other); pending.Remove(other); }
-        if (first.Count < 2) continue;
-        List<Spring> group = first.OrderByDescending(s => s.transform.position.y + s.Route.Points[0].Y).ThenBy(s => s.transform.position.x).ThenBy(s => s.transform.position.z).ToList();
+        List<Spring> connected = new() { pending.First() }; pending.Remove(connected[0]);
+        for (int n = 0; n < connected.Count; n++) foreach (Spring other in pending.ToArray()) if (Connected(connected[n], other)) { connected.Add(other); pending.Remove(other); }
+        if (connected.Count < 2) continue;
+        List<Spring> group = connected.OrderByDescending(s => s.transform.position.y + s.Route.Points[0].Y).ThenBy(s => s.transform.position.x).ThenBy(s => s.transform.position.z).ToList();
         Vector3 origin = group[0].transform.position;
         Route combined = RiverJoin.Combine(group.Select(s => (s.Route, new Node(s.transform.position.x - origin.x, s.transform.position.y - origin.y, s.transform.position.z - origin.z, -1, false))).ToList());
         if (combined != null) combined = combined.FitBanks(
