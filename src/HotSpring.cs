@@ -39,7 +39,7 @@ internal sealed class HotSpring : MonoBehaviour, IGardenController {
         BoxCollider shape = gate.AddComponent<BoxCollider>();
         shape.isTrigger = true;
         shape.center = new Vector3(0f, -settings.Depth * .5f, 0f);
-        shape.size = new Vector3(settings.Width, settings.Depth + .4f, settings.Width * (Pond.Shape == 1 ? .65f : 1f));
+        shape.size = new Vector3(settings.Width, settings.Depth + .4f, settings.Width * (float)PondMath.Aspect(Pond.Shape));
         WaterVolume water = gate.AddComponent<WaterVolume>();
         water.m_waterSurface = renderer;
         water.m_forceDepth = 0f;
@@ -148,7 +148,7 @@ internal sealed class HotSpring : MonoBehaviour, IGardenController {
             BoxCollider shape = area.AddComponent<BoxCollider>();
             shape.isTrigger = true;
             shape.center = new Vector3(0f, -Garden.Depth * .5f, 0f);
-            shape.size = new Vector3(Garden.Width, Garden.Depth + 2f, Garden.Width * (Pond.Shape == 1 ? .65f : 1f));
+            shape.size = new Vector3(Garden.Width, Garden.Depth + 2f, Garden.Width * (float)PondMath.Aspect(Pond.Shape));
             EffectArea heat = area.AddComponent<EffectArea>();
             heat.m_type = EffectArea.Type.Heat | EffectArea.Type.WarmCozyArea;
             heat.m_playerOnly = true;

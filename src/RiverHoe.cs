@@ -45,7 +45,7 @@ namespace DradaFen;
       Route next = new() { Width = source.Route.Width, Depth = source.Route.Depth };
       next.CopyAppearance(source.Route);
       next.Points.Add(new Node(0, -0.35f, 0, -1, false));
-      float sea = (ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30) - origin.y;
+      float sea = OceanJoin.Sea - origin.y;
       if (!next.Append(new Node(offset.x, offset.y, offset.z, -1, false),
           (x, z) => RiverTerrain.SampleBase(origin + new Vector3(x, 0, z), out float y) ? y - origin.y : (float?)null, sea, out string error,
           (x, z) => { float level = Pools.RiverGardens.PondLevel(origin + new Vector3(x, 0, z)); return float.IsNegativeInfinity(level) ? sea : level - origin.y; })) { Say(error); return false; }

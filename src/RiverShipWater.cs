@@ -45,13 +45,12 @@ namespace DradaFen
                     continue;
                 }
                 var coast = new Vector2(local.x, local.z);
-                if (exact > half) coast = segment + (coast - segment) * (half / exact);
+                coast = segment + (coast - segment) * (half / exact);
                 spring.Surface(coast.x, coast.y, out _, out var mean, out _);
                 var coastPoint = spring.transform.position + new Vector3(coast.x, mean, coast.y);
                 var shoreLine = RiverSurface.Level(spring, coastPoint, coastPoint.y);
                 var outside = Mathf.Max(0f, exact - half);
-                var sea = ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f;
-                shoreLine = Mathf.Lerp(shoreLine, Mathf.Min(shoreLine, sea), Mathf.SmoothStep(0f, 1f, (outside - 4f) / 12f));
+                shoreLine = Mathf.Lerp(shoreLine, Mathf.Min(shoreLine, OceanJoin.Sea), Mathf.SmoothStep(0f, 1f, (outside - 4f) / 12f));
                 level = Mathf.Max(level, shoreLine);
             }
             return bank || !float.IsNegativeInfinity(GardenIntegration.WaterLevel(point)) ? inside : level;

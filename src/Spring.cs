@@ -45,7 +45,7 @@ public sealed class Spring : MonoBehaviour, Hoverable, Interactable
     /// Gives the world water level relative to the spring, falling back to 30 when ZoneSystem is
     /// absent. A spring at y 35 gets -5.
     /// </summary>
-    internal float Sea => (ZoneSystem.instance ? ZoneSystem.instance.m_waterLevel : 30f) - transform.position.y;
+    internal float Sea => OceanJoin.Sea - transform.position.y;
     internal bool Busy => pending != null;
 
     internal bool RawSurface(float x, float z, out float distance, out float level, out float progress)
