@@ -36,14 +36,14 @@ internal static class GardenBridge
         continue;
       }
       Vector3 local = world - spring.transform.position;
-      spring.Surface(local.x, local.z, out float lateral, out float lx, out _);
+      spring.Surface(local.x, local.z, out float lateral, out float localLevel, out _);
       float gap = spring.Route.Width * 0.5f + 1.5f - lateral;
       if (gap <= margin)
       {
         continue;
       }
       best = spring;
-      level = lx + spring.transform.position.y;
+      level = localLevel + spring.transform.position.y;
       margin = gap;
     }
     return best;

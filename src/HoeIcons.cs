@@ -18,14 +18,14 @@ internal static class HoeIcons
       Jotunn.Managers.PrefabManager.Instance.GetPrefab(source);
     ItemDrop drop = prefab ? prefab.GetComponent<ItemDrop>() : null;
     Sprite item = drop ? drop.m_itemData.m_shared.m_icons[0] : terrain;
-    Rect source_rect = item.textureRect;
-    RenderTexture previous_target = RenderTexture.active;
+    Rect sourceRect = item.textureRect;
+    RenderTexture previousTarget = RenderTexture.active;
     RenderTexture target = RenderTexture.GetTemporary(Size, Size, 0, RenderTextureFormat.ARGB32);
     Graphics.Blit(item.texture, target,
-      new Vector2(source_rect.width / item.texture.width,
-        source_rect.height / item.texture.height),
-      new Vector2(source_rect.x / item.texture.width,
-        source_rect.y / item.texture.height));
+      new Vector2(sourceRect.width / item.texture.width,
+        sourceRect.height / item.texture.height),
+      new Vector2(sourceRect.x / item.texture.width,
+        sourceRect.y / item.texture.height));
     RenderTexture.active = target;
     Texture2D icon = new(Size, Size, TextureFormat.RGBA32, false)
     {
@@ -34,7 +34,7 @@ internal static class HoeIcons
       wrapMode = TextureWrapMode.Clamp
     };
     icon.ReadPixels(new Rect(0, 0, Size, Size), 0, 0);
-    RenderTexture.active = previous_target;
+    RenderTexture.active = previousTarget;
     RenderTexture.ReleaseTemporary(target);
     Color[] pixels = icon.GetPixels();
     List<(Vector2 a, Vector2 b)> strokes = [];
@@ -59,10 +59,10 @@ internal static class HoeIcons
           alpha *= c.a;
           int index = y * Size + x;
           Color under = pixels[index];
-          float out_a = alpha + under.a * (1 - alpha);
-          pixels[index] = new((c.r * alpha + under.r * under.a * (1 - alpha)) / out_a,
-            (c.g * alpha + under.g * under.a * (1 - alpha)) / out_a,
-            (c.b * alpha + under.b * under.a * (1 - alpha)) / out_a, out_a);
+          float outAlpha = alpha + under.a * (1 - alpha);
+          pixels[index] = new((c.r * alpha + under.r * under.a * (1 - alpha)) / outAlpha,
+            (c.g * alpha + under.g * under.a * (1 - alpha)) / outAlpha,
+            (c.b * alpha + under.b * under.a * (1 - alpha)) / outAlpha, outAlpha);
         }
       }
     }

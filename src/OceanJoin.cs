@@ -13,7 +13,7 @@ internal sealed class OceanJoin : MonoBehaviour
     private Vector3[] vertices;
     private Vector2[] shore;
     private Vector2[] contact;
-    private readonly List<(int i, Vector3 local, WaterVolume nearest)> edge = new();
+    private readonly List<(int i, Vector3 world, WaterVolume nearest)> edge = new();
     private readonly Dictionary<(float, float), float> cache = new();
     private float next;
 
@@ -70,15 +70,15 @@ internal sealed class OceanJoin : MonoBehaviour
         cache.Clear();
         foreach (var d in edge)
         {
-            var key = (d.local.x, d.local.z);
+            var key = (d.world.x, d.world.z);
             if (!cache.TryGetValue(key, out float target))
             {
-                target = Level(d.local, d.local.y, d.nearest);
+                target = Level(d.world, d.world.y, d.nearest);
                 cache[key] = target;
             }
             float close   = BankWeight(shore[d.i].x, contact[d.i].x);
             Vector3 vertex = vertices[d.i];
-            vertex.y = d.local.y + (target - d.local.y) * close - transform.position.y;
+            vertex.y = d.world.y + (target - d.world.y) * close - transform.position.y;
             vertices[d.i] = vertex;
         }
         mesh.vertices = vertices;

@@ -85,10 +85,10 @@ internal static class RiverPlacementRay
       }
       Spring spring = liquid.Spring;
       Route route = spring.Route;
-      for (int layer = 1; layer < route.Points.Count; layer++)
+      for (int segment = 1; segment < route.Points.Count; segment++)
       {
-        Vector3 start = spring.transform.position + GardenBridge.V(route.Points[route.Parent(layer)]);
-        Vector3 delta = spring.transform.position + GardenBridge.V(route.Points[layer]) - start;
+        Vector3 start = spring.transform.position + GardenBridge.V(route.Points[route.Parent(segment)]);
+        Vector3 delta = spring.transform.position + GardenBridge.V(route.Points[segment]) - start;
         float denominatorBase = delta.x * delta.x + delta.z * delta.z;
         if (denominatorBase < .001f)
         {
@@ -121,10 +121,10 @@ internal static class RiverPlacementRay
             break;
           }
           Vector3 ahead = local + view.direction * .02f;
-          spring.Surface(ahead.x, ahead.z, out _, out float ahead_level, out _);
-          ahead_level = OceanJoin.Level(ahead + spring.transform.position,
-            ahead_level + spring.transform.position.y) - spring.transform.position.y;
-          float rate = view.direction.y - (ahead_level - level) / .02f;
+          spring.Surface(ahead.x, ahead.z, out _, out float aheadLevel, out _);
+          aheadLevel = OceanJoin.Level(ahead + spring.transform.position,
+            aheadLevel + spring.transform.position.y) - spring.transform.position.y;
+          float rate = view.direction.y - (aheadLevel - level) / .02f;
           if (float.IsNaN(rate) || Mathf.Abs(rate) < 1e-4f)
           {
             break;
@@ -139,27 +139,27 @@ internal static class RiverPlacementRay
         {
           continue;
         }
-        Vector3 point3 = view.GetPoint(along);
-        float fraction = ((point3.x - start.x) * delta.x + (point3.z - start.z) * delta.z) /
+        Vector3 surfacePoint = view.GetPoint(along);
+        float fraction = ((surfacePoint.x - start.x) * delta.x + (surfacePoint.z - start.z) * delta.z) /
           denominatorBase;
         if (fraction < 0 || fraction > 1)
         {
           continue;
         }
-        Vector3 local3 = point3 - spring.transform.position;
-        if (!spring.Surface(local3.x, local3.z, out _, out float level2, out _) ||
-          Mathf.Abs(point3.y - OceanJoin.Level(point3,
-            spring.transform.position.y + level2)) > .1f)
+        Vector3 surfaceLocal = surfacePoint - spring.transform.position;
+        if (!spring.Surface(surfaceLocal.x, surfaceLocal.z, out _, out float surfaceLevel, out _) ||
+          Mathf.Abs(surfacePoint.y - OceanJoin.Level(surfacePoint,
+            spring.transform.position.y + surfaceLevel)) > .1f)
         {
           continue;
         }
-        if ((!RiverTerrain.SampleCurrent(point3, out float bed2) ||
-          bed2 < point3.y - 0.015f) &&
-          Vector3.Distance(___m_eye.position, point3) < ___m_maxPlaceDistance +
+        if ((!RiverTerrain.SampleCurrent(surfacePoint, out float bed) ||
+          bed < surfacePoint.y - 0.015f) &&
+          Vector3.Distance(___m_eye.position, surfacePoint) < ___m_maxPlaceDistance +
             ___m_placementGhost.GetComponent<Piece>().m_extraPlacementDistance)
         {
           limit = along;
-          hit = point3;
+          hit = surfacePoint;
           owner = entry.Key.GetComponent<Collider>();
         }
       }

@@ -19,10 +19,10 @@ namespace DradaFen
         {
             if (__instance.IsDistantLod) return;
             var offset = __instance.transform.position;
-            var map = false;
+            var touched = false;
             foreach (var spring in Spring.Active)
-                if (spring && spring.Live && spring.Route != null && Touches(__instance, spring, spring.Route)) { map = true; break; }
-            if (!map) { Bases.Remove(__instance); return; }
+                if (spring && spring.Live && spring.Route != null && Touches(__instance, spring, spring.Route)) { touched = true; break; }
+            if (!touched) { Bases.Remove(__instance); return; }
             Bases.GetOrCreateValue(__instance).Heights = ___m_heights.ToArray();
             var width = __instance.m_width;
             var scale = __instance.m_scale;

@@ -90,10 +90,10 @@ namespace DradaFen
             // Pull-in rivers below the threshold join the surface already
             // drawn by the river they join. Each rendered positive lobe comes
             // from the one owner with the longest overlap below.
-            System.ValueTuple<Vector3, float, float> Sample(float x, float z)
+            (Vector3 Position, float Wet, float Depth) Sample(float x, float z)
             {
                 if (grid.TryGetValue((x, z), out var cached)) return cached;
-                spring.Surface(x, z, out float distance, out float level, out float flow);
+                spring.Surface(x, z, out float distance, out float level, out float progress);
                 var off = new Vector3(x, level, z); float channel = radius - distance, wet = radius - distance, depth = 1000f;
                 if (joinedMembers.Count > 0)
                 {
@@ -147,7 +147,7 @@ namespace DradaFen
                     if (Mathf.Abs(height + other.transform.position.y - (off.y + spring.transform.position.y)) < .05f)
                         channel = Mathf.Min(channel, nearest - (other.Route.Width * .5f + 1.5f));
                 }
-                var result = (off, channel, flow);
+                var result = (off, channel, progress);
                 grid[(x, z)] = result;
                 return result;
             }

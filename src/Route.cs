@@ -72,8 +72,8 @@ internal sealed class Route
             string[] parts = raw.Split('|'); if (parts.Length < 5 || ((parts[0] != "1" && parts[0] != "2" && parts[0] != "3" && parts[0] != "4" && parts[0] != "5") || parts.Length != (parts[0] == "5" ? 11 : parts[0] == "4" ? 10 : 5) || (parts[3] != "0" && parts[3] != "1"))) return false;
             Route r = new() {
                 Width = float.Parse(parts[1], Culture), Depth = float.Parse(parts[2], Culture), Mouth = parts[3] == "1" };
-            string[] pp = parts[4].Split(';'); if (pp.Length > MaxNodes) return false;
-            foreach (string part in pp)
+            string[] knots = parts[4].Split(';'); if (knots.Length > MaxNodes) return false;
+            foreach (string part in knots)
             {
                 string[] p = part.Split(',');
                 if (p.Length != (parts[0] == "1" ? 3 : parts[0] == "2" ? 4 : 5)) return false;
@@ -214,8 +214,8 @@ internal sealed class Route
             LastSampleCandidates++;
             Node a = Points[Parent(i)];
             Node c = Points[i];
-            float bx = c.X - a.X, bz = c.Z - a.Z, l2 = lengths[i];
-            float t = Math.Max(0f, Math.Min(1f, ((x - a.X) * bx + (z - a.Z) * bz) / (l2 * l2)));
+            float bx = c.X - a.X, bz = c.Z - a.Z, length = lengths[i];
+            float t = Math.Max(0f, Math.Min(1f, ((x - a.X) * bx + (z - a.Z) * bz) / (length * length)));
             Node p = Node.Lerp(a, c, t);
             float d = (p.X - x) * (p.X - x) + (p.Z - z) * (p.Z - z);
             if (d < best) { best = d; level = p.Y; progress = starts[i] + lengths[i] * t; }
@@ -228,13 +228,13 @@ internal sealed class Route
         bool wet = Sample(x, z, out distance, out level, out progress); if (float.IsInfinity(distance)) return false; float total=0,weighted=0;
         if (!buckets.TryGetValue(((int)Math.Floor(x / 8f), (int)Math.Floor(z / 8f)), out List<int> segments)) return wet;
         foreach (int i in segments) {
-            Node a = Points[Parent(i)], c = Points[i]; float l2 = lengths[i], dx = c.X - a.X, dz = c.Z - a.Z, projection = ((x-a.X)*dx+(z-a.Z)*dz)/(l2*l2), t=Math.Max(0f,Math.Min(1f,projection));
+            Node a = Points[Parent(i)], c = Points[i]; float length = lengths[i], dx = c.X - a.X, dz = c.Z - a.Z, projection = ((x-a.X)*dx+(z-a.Z)*dz)/(length*length), t=Math.Max(0f,Math.Min(1f,projection));
             float cx = x - a.X - dx * t, cz = z - a.Z - dz * t, d = (float)Math.Sqrt(cx * cx + cz * cz); float weight = Math.Max(0f, 1f - (d - distance)); weight *= weight;
-            if (weight == 0) continue; float u = IsOutlet(i) ? t : Math.Max(-Width * 0.5f / l2, Math.Min(1f+Width * 0.5f / l2, projection));
+            if (weight == 0) continue; float u = IsOutlet(i) ? t : Math.Max(-Width * 0.5f / length, Math.Min(1f+Width * 0.5f / length, projection));
             float cross=a.Y + (c.Y-a.Y)*u;
             if (profileSlope != null && projection>=0 && projection<=1)
-            { float m=(c.Y-a.Y)/l2, t2=t*t, t3=t2*t, m0=Math.Max(3*m,Math.Min(0,profileSlope[Parent(i)])), m1=Math.Max(3*m,Math.Min(0,profileSlope[i]));
-                cross=(2*t3-3*t2+1)*a.Y+(t3-2*t2+t)*l2*m0+(-2*t3+3*t2)*c.Y+(t3-t2)*l2*m1; cross=Math.Max(c.Y,Math.Min(a.Y,cross)); }
+            { float m=(c.Y-a.Y)/length, t2=t*t, t3=t2*t, m0=Math.Max(3*m,Math.Min(0,profileSlope[Parent(i)])), m1=Math.Max(3*m,Math.Min(0,profileSlope[i]));
+                cross=(2*t3-3*t2+1)*a.Y+(t3-2*t2+t)*length*m0+(-2*t3+3*t2)*c.Y+(t3-t2)*length*m1; cross=Math.Max(c.Y,Math.Min(a.Y,cross)); }
             if (profileCeiling != null) cross=Math.Min(cross,profileCeiling[Parent(i)]+(profileCeiling[i]-profileCeiling[Parent(i)])*u);
             weighted+=cross*weight; total+=weight;
         }
@@ -350,10 +350,10 @@ internal sealed class Route
             if (!g.HasValue || g.Value > elevation + 8f) { error = "The route meets rising or unloaded terrain. Choose a point within eight metres of the water level."; return false; }
             float w = water?.Invoke(t.X, t.Z) ?? sea;
             if (w > elevation + 0.05f) { error = "The receiving water is higher than this river. Start upstream at its level."; return false; }
-            float elevation2 = Math.Min(elevation, Math.Max(w, g.Value - 0.35f));
-            bool outlet = elevation2 <= w + 0.03f && g.Value < w - 0.15f;
-            extension.Add(new Node(t.X, elevation2, t.Z, i == 1 ? start : -1, outlet));
-            elevation = elevation2;
+            float nextElevation = Math.Min(elevation, Math.Max(w, g.Value - 0.35f));
+            bool outlet = nextElevation <= w + 0.03f && g.Value < w - 0.15f;
+            extension.Add(new Node(t.X, nextElevation, t.Z, i == 1 ? start : -1, outlet));
+            elevation = nextElevation;
             if (outlet) { mouth = true; break; }
         }
         Route candidate = Copy();
